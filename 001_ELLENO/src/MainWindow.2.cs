@@ -745,6 +745,20 @@ namespace _ELLENO
             }
         }
 
+        void OnPlaneSelectionHighlightChanged(int planeIndex, bool selected)
+        {
+            if (planeIndex < 0 || planeIndex >= _planeMeshes.Count) return;
+            SetPlaneHighlight(_planeMeshes[planeIndex], selected);
+        }
+
+        void LimparTodosPlaneHighlights()
+        {
+            foreach (ModelVisual3D plane in _planeMeshes)
+            {
+                SetPlaneHighlight(plane, false);
+            }
+        }
+
         void RemoverTodosStlDoViewport()
         {
             foreach (StlModelEntry stl in _stlModels)

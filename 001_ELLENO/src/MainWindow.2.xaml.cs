@@ -200,7 +200,7 @@ namespace _ELLENO
                     geomData.Name = geom.Name;
                     geomData.Type = geom.Type;
                     geomData.IsVisible = geom.IsVisible;
-                    if (geom.Type == "Circunferencia")
+                    if (geom.Type == "Circunferencia" || geom.Type == "Ponto")
                     {
                         geomData.Center = new ProjectSerializer.Point3DData(geom.Center);
                         geomData.Radius = geom.Radius;
@@ -369,6 +369,7 @@ namespace _ELLENO
                     {
                         plane.IsSystemPlane = pd.IsSystemPlane;
                         plane.ParentDistance = pd.ParentDistance;
+                        plane.ParentSideSign = pd.ParentSideSign;
                         plane.RotationX = pd.RotationX;
                         plane.RotationY = pd.RotationY;
                         plane.RotationZ = pd.RotationZ;
@@ -499,6 +500,11 @@ namespace _ELLENO
                         geom.EdgeP1 = geomData.EdgeP1.ToPoint3D();
                         geom.EdgeP2 = geomData.EdgeP2.ToPoint3D();
                         geom.Visual = CriarLinhaVisual(geom.EdgeP1, geom.EdgeP2);
+                    }
+                    else if (geomData.Type == "Ponto" && geomData.Center != null)
+                    {
+                        geom.Center = geomData.Center.ToPoint3D();
+                        geom.Visual = CriarPontoVisual(geom.Center);
                     }
 
                     if (geom.Visual != null && geom.IsVisible && sketch.IsVisible)
@@ -768,12 +774,12 @@ namespace _ELLENO
             if (_selectedSensor == null) return;
 
             var pos = _selectedSensor.Center;
-            var w = new EditSensorPositionWindow(pos.X, pos.Y, pos.Z);
+            var w = new EditPlanePositionWindow(pos.X, pos.Y, pos.Z);
             w.Owner = this;
             w.ShowDialog();
             if (!w.Confirmed) return;
 
-            var newPos = new Point3D(w.ResultX, w.ResultY, w.ResultZ);
+            var newPos = new Point3D(w.PositionX, w.PositionY, w.PositionZ);
             // Garantir que fique no plano
             newPos = ProjectToPlane(newPos, _planeOrigin, _planeNormal);
             _selectedSensor.Center = newPos;

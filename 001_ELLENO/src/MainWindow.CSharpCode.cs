@@ -10,13 +10,9 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using MySql.Data.MySqlClient;
-using Fluent;
-using AvalonDock;
-using AvalonDock.Layout;
 using System.Windows.Input.Manipulations;
 using FluentIcons.Common;
 using System.Runtime.ConstrainedExecution;
-using AvalonDock.Layout.Serialization;
 using System.Windows.Media.TextFormatting;
 
 namespace _ELLENO

@@ -330,14 +330,7 @@ namespace _ELLENO
                 return;
             }
 
-            var pontosCriados = new List<Point3D>();
-            foreach (var edge in _selectedEdges)
-            {
-                Point3D p1 = ProjectToPlane(edge.P1, pc.Origin, pc.Normal);
-                Point3D p2 = ProjectToPlane(edge.P2, pc.Origin, pc.Normal);
-                if (!PontoJaExiste(pontosCriados, p1)) pontosCriados.Add(p1);
-                if (!PontoJaExiste(pontosCriados, p2)) pontosCriados.Add(p2);
-            }
+            var pontosCriados = ColetarPontosDasArestasNoPlano(pc);
 
             int criados = 0;
             foreach (var ponto in pontosCriados)
@@ -717,6 +710,379 @@ namespace _ELLENO
             linesVisual.Points.Add(p2);
 
             return linesVisual;
+        }
+
+        // Pontos distintos das arestas STL selecionadas, projetados no plano
+        private List<Point3D> ColetarPontosDasArestasNoPlano(PlaneComponents pc)
+        {
+            var pontos = new List<Point3D>();
+            foreach (var edge in _selectedEdges)
+            {
+                Point3D p1 = ProjectToPlane(edge.P1, pc.Origin, pc.Normal);
+                Point3D p2 = ProjectToPlane(edge.P2, pc.Origin, pc.Normal);
+                if (!PontoJaExiste(pontos, p1)) pontos.Add(p1);
+                if (!PontoJaExiste(pontos, p2)) pontos.Add(p2);
+            }
+            return pontos;
+        }
+
+        private void MenuConverterCircunferencia_Click(object sender, RoutedEventArgs e)
+        {
+            if (_activeSketch == null)
+            {
+                MessageBox.Show("Crie ou selecione um esboco antes de inserir uma circunferencia.");
+                return;
+            }
+
+            if (!_hasSelectedEdge || _selectedEdges.Count == 0)
+            {
+                MessageBox.Show("Selecione uma ou mais arestas STL antes de inserir uma circunferencia.");
+                return;
+            }
+
+            if (_activeSketch.LinkedPlane == null || !_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var pc))
+            {
+                MessageBox.Show("O esboco ativo nao possui plano vinculado valido.");
+                return;
+            }
+
+            if (!AjustarCircunferencia(ColetarPontosDasArestasNoPlano(pc), pc, out Point3D centro, out double raio))
+            {
+                MessageBox.Show("Nenhuma circunferencia pode ser convertida (projecao degenerada).");
+                return;
+            }
+
+            CriarCircunferenciaNoEsboco(centro, raio, pc);
+            RegistrarAcao("Geometria", $"Circunferencia criada a partir de {_selectedEdges.Count} aresta(s) STL no {_activeSketch.Name}");
+            LimparArestaSelecionada();
+            PopulateDesignTree();
+        }
+
+        // Circunferencia de minimos quadrados pelos pontos, nas coordenadas U/V do plano (centradas na media)
+        private bool AjustarCircunferencia(List<Point3D> pontos, PlaneComponents pc, out Point3D centro, out double raio)
+        {
+            centro = new Point3D();
+            raio = 0;
+            if (pontos.Count < 3) return false;
+
+            var coords = pontos.Select(p =>
+            {
+                WorldToPlane(p, pc.Origin, pc.U, pc.V, out double u, out double v);
+                return new Point(u, v);
+            }).ToList();
+            double mediaU = coords.Average(c => c.X), mediaV = coords.Average(c => c.Y);
+
+            double suu = 0, svv = 0, suv = 0, suz = 0, svz = 0, sz = 0;
+            foreach (var c in coords)
+            {
+                double u = c.X - mediaU, v = c.Y - mediaV, z = u * u + v * v;
+                suu += u * u; svv += v * v; suv += u * v; suz += u * z; svz += v * z; sz += z;
+            }
+
+            // u2 + v2 + a.u + b.v + k = 0
+            double det = suu * svv - suv * suv;
+            if (det <= 1e-12 * (suu + svv) * (suu + svv)) return false;
+            double a = (suv * svz - suz * svv) / det;
+            double b = (suv * suz - svz * suu) / det;
+            double k = -sz / coords.Count;
+            double raio2 = (a * a + b * b) / 4 - k;
+            if (raio2 <= 1e-18) return false;
+
+            raio = Math.Sqrt(raio2);
+            centro = PlaneToWorld(mediaU - a / 2, mediaV - b / 2, pc.Origin, pc.U, pc.V);
+            return true;
+        }
+
+        private void CriarCircunferenciaNoHit(Point3D hit)
+        {
+            if (_activeSketch == null)
+            {
+                _isNewSketchCircleMode = false;
+                MessageBox.Show("Crie ou selecione um esboco antes de inserir uma geometria.");
+                return;
+            }
+
+            if (_activeSketch.LinkedPlane == null || !_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var pc))
+            {
+                _isNewSketchCircleMode = false;
+                return;
+            }
+
+            Point3D centro = AplicarSnap(ProjectToPlane(hit, pc.Origin, pc.Normal));
+
+            string input = PedirTextoAoUsuario(
+                "Raio da Circunferencia",
+                "Informe o raio da circunferencia:",
+                (CalcRadius() * 5).ToString("0.######"));
+
+            if (input == null)
+            {
+                _isNewSketchCircleMode = false;
+                LimparSnapIndicator();
+                return;
+            }
+
+            if (!double.TryParse(input.Replace(',', '.'), System.Globalization.NumberStyles.Any,
+                    System.Globalization.CultureInfo.InvariantCulture, out double raio) || raio <= 0)
+            {
+                MessageBox.Show("Valor invalido. Informe um numero positivo.");
+                return;
+            }
+
+            CriarCircunferenciaNoEsboco(centro, raio, pc);
+
+            _isNewSketchCircleMode = false;
+            LimparSnapIndicator();
+            PopulateDesignTree();
+        }
+
+        private void CriarCircunferenciaNoEsboco(Point3D centro, double raio, PlaneComponents pc)
+        {
+            if (_hasSelectedCircle) LimparCircleSelection();
+            if (_hasSelectedLine) LimparLineSelection();
+
+            if (_activeSketch == null) return;
+
+            var circleVisual = CriarCircunferenciaVisual(centro, raio, pc.Normal, pc.U, pc.V, 0, 0);
+            viewport.Children.Add(circleVisual);
+
+            var geoEntry = new SketchGeometryEntry
+            {
+                Name = GerarNomeUnicoGeometria(_activeSketch, "Circunferencia"),
+                Type = "Circunferencia",
+                Center = centro,
+                Radius = raio,
+                Visual = circleVisual,
+                IsVisible = true
+            };
+            _activeSketch.Geometries.Add(geoEntry);
+
+            RegistrarAcao("Geometria", $"{geoEntry.Name} criada no {_activeSketch.Name} (R={raio:0.######}, D={raio * 2:0.######})");
+        }
+
+        // Circunferencia inteira, ou o arco de startAngle a endAngle (de U para V); angulos iguais = inteira.
+        // A normal do plano ja esta dada por U e V.
+        private ModelVisual3D CriarCircunferenciaVisual(Point3D center, double radius, Vector3D normal, Vector3D u, Vector3D v,
+                                                        double startAngle, double endAngle)
+        {
+            var circleVisual = new LinesVisual3D
+            {
+                Color = GeometryDefaultColor,
+                Thickness = 2.0
+            };
+            AdicionarSegmentosCircunferencia(circleVisual.Points, center, radius, u, v, startAngle, endAngle);
+            return circleVisual;
+        }
+
+        private void AdicionarSegmentosCircunferencia(Point3DCollection pontos, Point3D centro, double raio, Vector3D u, Vector3D v,
+                                                      double anguloInicial, double anguloFinal)
+        {
+            double vao = anguloFinal - anguloInicial;
+            if (vao < 0) vao += 2.0 * Math.PI;
+            if (vao < 1e-6) vao = 2.0 * Math.PI;
+
+            int segmentos = Math.Max(4, (int)Math.Ceiling(72 * vao / (2.0 * Math.PI)));
+            Point3D anterior = centro + u * (raio * Math.Cos(anguloInicial)) + v * (raio * Math.Sin(anguloInicial));
+            for (int i = 1; i <= segmentos; i++)
+            {
+                double angulo = anguloInicial + vao * i / segmentos;
+                Point3D atual = centro + u * (raio * Math.Cos(angulo)) + v * (raio * Math.Sin(angulo));
+                pontos.Add(anterior);
+                pontos.Add(atual);
+                anterior = atual;
+            }
+        }
+
+        // Refaz os visuais do esboco a partir da geometria (apos mover, redimensionar ou aparar)
+        private void ReconstruirVisuaisEsboco(SketchEntry sketch)
+        {
+            if (sketch == null) return;
+
+            PlaneComponents pc = null;
+            if (sketch.LinkedPlane != null)
+                _planeComponents.TryGetValue(sketch.LinkedPlane, out pc);
+
+            foreach (var geo in sketch.Geometries)
+            {
+                if (geo.Visual is SphereVisual3D ponto)
+                {
+                    ponto.Center = geo.Center;
+                }
+                else if (geo.Visual is LinesVisual3D linhas && (geo.Type == "Linha" || pc != null))
+                {
+                    linhas.Points.Clear();
+                    if (geo.Type == "Linha")
+                    {
+                        linhas.Points.Add(geo.EdgeP1);
+                        linhas.Points.Add(geo.EdgeP2);
+                    }
+                    else
+                    {
+                        AdicionarSegmentosCircunferencia(linhas.Points, geo.Center, geo.Radius, pc.U, pc.V, geo.StartAngle, geo.EndAngle);
+                    }
+                }
+            }
+        }
+
+        // Linha elastica entre o primeiro ponto e o cursor, com o mesmo snap e Shift do clique final
+        private void AtualizarLinhaPreview(Point pos)
+        {
+            if (!_sketchLineFirstPoint.HasValue || _activeSketch == null || _activeSketch.LinkedPlane == null) return;
+            if (!_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var pc)) return;
+
+            Point3D? cursor = ProjetarCursorNoPlanoDoEsboco(pos, _activeSketch);
+            if (!cursor.HasValue) return;
+
+            Point3D p1 = _sketchLineFirstPoint.Value;
+            Point3D p2 = AplicarSnap(cursor.Value);
+            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
+                p2 = RestringirPontoOrtogonal(p1, p2, pc.U, pc.V);
+
+            if (_linePreviewVisual == null)
+            {
+                _linePreviewVisual = new LinesVisual3D
+                {
+                    Color = LinePreviewColor,
+                    Thickness = 1.5
+                };
+                viewport.Children.Add(_linePreviewVisual);
+            }
+            _linePreviewVisual.Points.Clear();
+            _linePreviewVisual.Points.Add(p1);
+            _linePreviewVisual.Points.Add(p2);
+        }
+
+        private void LimparLinhaPreview()
+        {
+            if (_linePreviewVisual != null && viewport.Children.Contains(_linePreviewVisual))
+                viewport.Children.Remove(_linePreviewVisual);
+            _linePreviewVisual = null;
+        }
+
+        private string GerarNomeUnicoGeometria(SketchEntry sketch, string prefixo)
+        {
+            int numero = 1;
+            while (sketch.Geometries.Any(g => g.Name == prefixo + " " + numero))
+                numero++;
+            return prefixo + " " + numero;
+        }
+
+        // Poe ou tira o visual da geometria do viewport; ao tirar, desfaz destaque e selecao dela
+        private void MostrarVisualGeometria(SketchGeometryEntry geo, bool mostrar)
+        {
+            if (!mostrar)
+            {
+                if (_highlightedLineGeo == geo) LimparLineHighlight();
+                if (_selectedLineGeo == geo) LimparLineSelection();
+                if (_highlightedCircleGeo == geo) LimparCircleHighlight();
+                if (_selectedCircleGeo == geo) LimparCircleSelection();
+            }
+
+            if (geo.Visual == null) return;
+            bool presente = viewport.Children.Contains(geo.Visual);
+            if (mostrar && !presente)
+                viewport.Children.Add(geo.Visual);
+            else if (!mostrar && presente)
+                viewport.Children.Remove(geo.Visual);
+        }
+
+        private void AlternarVisibilidadeGeometria(SketchGeometryEntry geo)
+        {
+            geo.IsVisible = !geo.IsVisible;
+            SketchEntry sketch = EncontrarEsbocoDaGeometria(geo);
+            MostrarVisualGeometria(geo, geo.IsVisible && (sketch == null || sketch.IsVisible));
+            RegistrarAcao("Geometria", (geo.Name ?? "Geometria") + (geo.IsVisible ? " visivel" : " oculta"));
+        }
+
+        private void RemoverGeometria(SketchEntry sketch, SketchGeometryEntry geo)
+        {
+            int indice = sketch.Geometries.IndexOf(geo);
+            if (indice < 0) return;
+
+            MostrarVisualGeometria(geo, false);
+            sketch.Geometries.RemoveAt(indice);
+            RemoverAnotacoesMIParaGeometria(geo);
+            RegistrarAcao("Geometria", $"{geo.Name} removida do {sketch.Name}");
+
+            PushUndo("Remover " + geo.Name, () =>
+            {
+                sketch.Geometries.Insert(Math.Min(indice, sketch.Geometries.Count), geo);
+                MostrarVisualGeometria(geo, geo.IsVisible && sketch.IsVisible);
+                PopulateDesignTree();
+            });
+        }
+
+        private void RemoverEsboco(SketchEntry sketch)
+        {
+            int indice = _sketches.IndexOf(sketch);
+            if (indice < 0) return;
+
+            foreach (var geo in sketch.Geometries)
+            {
+                MostrarVisualGeometria(geo, false);
+                RemoverAnotacoesMIParaGeometria(geo);
+            }
+            _sketches.RemoveAt(indice);
+            if (_activeSketch == sketch) _activeSketch = null;
+            RegistrarAcao("Esboco", (sketch.Name ?? "Esboco") + " removido");
+
+            PushUndo("Remover " + (sketch.Name ?? "Esboco"), () =>
+            {
+                _sketches.Insert(Math.Min(indice, _sketches.Count), sketch);
+                foreach (var geo in sketch.Geometries)
+                    MostrarVisualGeometria(geo, geo.IsVisible && sketch.IsVisible);
+                PopulateDesignTree();
+            });
+        }
+
+        private void RemoverTodosEsbocos()
+        {
+            foreach (var sketch in _sketches)
+            {
+                foreach (var geo in sketch.Geometries)
+                    MostrarVisualGeometria(geo, false);
+            }
+            LimparAnotacoesMedirInteligente();
+            _sketches.Clear();
+            _activeSketch = null;
+        }
+
+        private void VincularEsbocoAPlano(SketchEntry sketch)
+        {
+            if (sketch == null) return;
+
+            if (_planeMeshes.Count == 0)
+            {
+                MessageBox.Show("Nenhum plano disponivel para vincular.");
+                return;
+            }
+
+            List<string> planoNomes = Enumerable.Range(0, _planeMeshes.Count).Select(GetPlaneDisplayName).ToList();
+            List<int> planosDisponiveis = Enumerable.Range(0, _planeMeshes.Count).ToList();
+
+            SelectPlaneForLinkWindow dlg = new SelectPlaneForLinkWindow(
+                planoNomes,
+                planosDisponiveis,
+                _planeMeshes.IndexOf(sketch.LinkedPlane),
+                OnPlaneSelectionHighlightChanged);
+            dlg.Owner = this;
+            bool? confirmed = dlg.ShowDialog();
+            LimparTodosPlaneHighlights();
+
+            if (confirmed != true || !dlg.Confirmed || dlg.SelectedPlaneIndex < 0) return;
+
+            sketch.LinkedPlane = _planeMeshes[dlg.SelectedPlaneIndex];
+            RegistrarAcao("Esboco", (sketch.Name ?? "Esboco") + " vinculado ao " + GetPlaneDisplayName(dlg.SelectedPlaneIndex));
+            PopulateDesignTree();
+        }
+
+        private void DesvincularEsbocoDePlano(SketchEntry sketch)
+        {
+            if (sketch == null) return;
+
+            sketch.LinkedPlane = null;
+            RegistrarAcao("Esboco", (sketch.Name ?? "Esboco") + " desvinculado do plano");
+            PopulateDesignTree();
         }
 
         private Point3D RestringirPontoOrtogonal(Point3D p1, Point3D p2, Vector3D u, Vector3D v)

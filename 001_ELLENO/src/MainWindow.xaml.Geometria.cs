@@ -141,6 +141,100 @@ namespace _ELLENO
             menu.IsOpen = true;
         }
 
+        // ---------------------------
+        // CONTEXT MENU DE ESBOCO
+        // ---------------------------
+
+        private void MostrarContextMenuEsboco(SketchEntry sketch)
+        {
+            if (sketch == null)
+            {
+                return;
+            }
+
+            string nome = sketch.Name ?? "Esboco";
+            ContextMenu menu = new ContextMenu();
+
+            MenuItem miRenomear = new MenuItem { Header = "Renomear..." };
+            miRenomear.Icon = CriarIconeMenuGeometria(Symbol.RenameBox);
+            miRenomear.Click += (s, ev) =>
+            {
+                string novoNome = PedirTextoAoUsuario("Renomear Esboco", "Novo nome:", nome);
+                if (novoNome != null)
+                {
+                    sketch.Name = novoNome;
+                    RegistrarAcao("Esboco", "Esboco renomeado para: " + novoNome);
+                    PopulateDesignTree();
+                }
+            };
+            menu.Items.Add(miRenomear);
+
+            menu.Items.Add(new Separator());
+
+            MenuItem miToggleVis = new MenuItem { Header = sketch.IsVisible ? "Ocultar" : "Mostrar" };
+            miToggleVis.Icon = CriarIconeMenuGeometria(sketch.IsVisible ? Symbol.Hide : Symbol.Eye);
+            miToggleVis.Click += (s, ev) =>
+            {
+                sketch.IsVisible = !sketch.IsVisible;
+                foreach (SketchGeometryEntry geo in sketch.Geometries)
+                {
+                    MostrarVisualGeometria(geo, sketch.IsVisible && geo.IsVisible);
+                }
+                RegistrarAcao("Esboco", nome + (sketch.IsVisible ? " visivel" : " oculto"));
+                PopulateDesignTree();
+            };
+            menu.Items.Add(miToggleVis);
+
+            menu.Items.Add(new Separator());
+
+            MenuItem miVincular = new MenuItem { Header = "Vincular a Plano..." };
+            miVincular.Icon = CriarIconeMenuGeometria(Symbol.Link);
+            miVincular.Click += (s, ev) => { VincularEsbocoAPlano(sketch); };
+            menu.Items.Add(miVincular);
+
+            if (sketch.LinkedPlane != null)
+            {
+                MenuItem miDesvincular = new MenuItem { Header = "Desvincular do Plano" };
+                miDesvincular.Icon = CriarIconeMenuGeometria(Symbol.LinkDismiss);
+                miDesvincular.Click += (s, ev) => { DesvincularEsbocoDePlano(sketch); };
+                menu.Items.Add(miDesvincular);
+            }
+
+            menu.Items.Add(new Separator());
+
+            MenuItem miRemover = new MenuItem { Header = "Remover Esboco" };
+            miRemover.Icon = CriarIconeMenuGeometria(Symbol.Delete);
+            miRemover.Click += (s, ev) =>
+            {
+                RemoverEsboco(sketch);
+                PopulateDesignTree();
+            };
+            menu.Items.Add(miRemover);
+
+            menu.PlacementTarget = treeDesign;
+            menu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+            menu.IsOpen = true;
+        }
+
+        private void MostrarContextMenuVinculoEsboco(SketchEntry sketch)
+        {
+            ContextMenu menu = new ContextMenu();
+
+            MenuItem miAlterarPlano = new MenuItem { Header = "Alterar Plano Vinculado..." };
+            miAlterarPlano.Click += (s, ev) => { VincularEsbocoAPlano(sketch); };
+            menu.Items.Add(miAlterarPlano);
+
+            menu.Items.Add(new Separator());
+
+            MenuItem miDesvincular = new MenuItem { Header = "Desvincular Esboco" };
+            miDesvincular.Click += (s, ev) => { DesvincularEsbocoDePlano(sketch); };
+            menu.Items.Add(miDesvincular);
+
+            menu.PlacementTarget = treeDesign;
+            menu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+            menu.IsOpen = true;
+        }
+
         private SymbolIcon CriarIconeMenuGeometria(Symbol simbolo)
         {
             SymbolIcon icone = new SymbolIcon();

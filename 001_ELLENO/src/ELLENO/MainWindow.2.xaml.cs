@@ -90,7 +90,7 @@ namespace _ELLENO
                 }},
                 new QuickAccessWindow.QuickAccessCommand { DisplayName = "Limpar Plano", Shortcut = null, Category = "Planos", ExecuteAction = () => { MenuLimparPlanoSelecionado_Click(null, null); } },
                 new QuickAccessWindow.QuickAccessCommand { DisplayName = "Novo Esboco", Shortcut = "ES", Category = "Esbocos", ExecuteAction = () => { MenuNovoEsboco_Click(null, null); } },
-                new QuickAccessWindow.QuickAccessCommand { DisplayName = "Converter Entidades", Shortcut = "EC", Category = "Esbocos", ExecuteAction = () => { MenuConverterEntidades_Click(null, null); } },
+                new QuickAccessWindow.QuickAccessCommand { DisplayName = "Converter Entidades", Shortcut = "EC", Category = "Esbocos", ExecuteAction = () => { MenuGeometriaLinhaArestaStl_Click(null, null); } },
                 new QuickAccessWindow.QuickAccessCommand { DisplayName = "Ativar Esboco", Shortcut = "EA", Category = "Esbocos", ExecuteAction = () => {
                     if (_sketches.Count == 0) { MessageBox.Show("Nenhum esboco disponivel."); return; }
                     if (_activeSketch != null) { RegistrarAcao("Esboco", (_activeSketch.Name ?? "Esboco") + " ja esta ativo"); return; }

@@ -253,17 +253,20 @@ namespace _ELLENO
             {
                 if (kv.Value != stlIdx) continue;
                 var sph = kv.Key;
-
-                Vector3D v = sph.Center - center;
-                if (Math.Abs(dX) >= 0.001)
-                    v = RotateVectorAroundAxis(v, new Vector3D(1, 0, 0), dX * Math.PI / 180.0);
-                if (Math.Abs(dY) >= 0.001)
-                    v = RotateVectorAroundAxis(v, new Vector3D(0, 1, 0), dY * Math.PI / 180.0);
-                if (Math.Abs(dZ) >= 0.001)
-                    v = RotateVectorAroundAxis(v, new Vector3D(0, 0, 1), dZ * Math.PI / 180.0);
-
-                sph.Center = center + v;
+                sph.Center = center + RotacionarEuler(sph.Center - center, dX, dY, dZ);
             }
+        }
+
+        // Rotacao Euler X -> Y -> Z (graus) de um vetor, como a aplicada aos STLs vinculados
+        private Vector3D RotacionarEuler(Vector3D v, double dX, double dY, double dZ)
+        {
+            if (Math.Abs(dX) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(1, 0, 0), dX * Math.PI / 180.0);
+            if (Math.Abs(dY) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(0, 1, 0), dY * Math.PI / 180.0);
+            if (Math.Abs(dZ) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(0, 0, 1), dZ * Math.PI / 180.0);
+            return v;
         }
 
         private void ApplySensorRotationForStl(int stlIdx, AxisAngleRotation3D rot, Point3D center)
@@ -280,6 +283,41 @@ namespace _ELLENO
                 v = RotateVectorAroundAxis(v, rot.Axis, rad);
                 sph.Center = center + v;
             }
+        }
+
+        // ================================================================
+        // HELPERS — Esbocos seguem o plano vinculado (como STLs e sensores)
+        // ================================================================
+
+        private void ApplySketchTranslationForPlane(ModelVisual3D planoMesh, Vector3D translation)
+        {
+            AplicarAosEsbocosDoPlano(planoMesh, p => p + translation);
+        }
+
+        private void ApplySketchEulerRotationForPlane(ModelVisual3D planoMesh, double dX, double dY, double dZ,
+                                                      Point3D center)
+        {
+            if (Math.Abs(dX) < 0.001 && Math.Abs(dY) < 0.001 && Math.Abs(dZ) < 0.001) return;
+            AplicarAosEsbocosDoPlano(planoMesh, p => center + RotacionarEuler(p - center, dX, dY, dZ));
+        }
+
+        private void AplicarAosEsbocosDoPlano(ModelVisual3D planoMesh, Func<Point3D, Point3D> mover)
+        {
+            foreach (var sketch in _sketches)
+            {
+                if (sketch.LinkedPlane != planoMesh) continue;
+                foreach (var geo in sketch.Geometries)
+                {
+                    geo.Center = mover(geo.Center);
+                    geo.EdgeP1 = mover(geo.EdgeP1);
+                    geo.EdgeP2 = mover(geo.EdgeP2);
+                }
+                ReconstruirVisuaisEsboco(sketch);
+                foreach (var geo in sketch.Geometries)
+                    AtualizarLeaderLinesMIParaGeometria(geo, sketch);
+            }
+            AtualizarLineSelectionVisuals();
+            AtualizarCircleSelectionVisualsDuranteDrag();
         }
 
         private Transform3DGroup EnsureTransformGroup(Model3DGroup modelGroup)
@@ -376,6 +414,157 @@ namespace _ELLENO
         private double _lastSphereCamDistance = -1;
         private double _cachedSceneRadius = -1;
         private bool _sceneRadiusDirty = true;
+
+        private const double CircleHighlightThickness = 3.0;
+        private const int GRID_DIVISIONS = 10;
+        private const double SnapFactor = 2.0;
+        private const double SnapIndicatorSize = 10;
+
+        // Plano em construcao (espelho do plano ativo)
+        private Point3D _planeOrigin;
+        private Vector3D _planeNormal;
+        private Vector3D _planeU;
+        private Vector3D _planeV;
+        private double _planeHalfU;
+        private double _planeHalfV;
+        private double _planeHalfUPos;
+        private double _planeHalfUNeg;
+        private double _planeHalfVPos;
+        private double _planeHalfVNeg;
+        private bool _planeDefined;
+        private LinesVisual3D _planeGrid;
+        private ModelVisual3D _activePlaneMesh;
+        private ModelVisual3D _hoverPreviewPlaneMesh;
+
+        // Modos
+        private bool _isNewPlaneMode;
+        private bool _isNewSensorMode;
+        private bool _isNewSketchLineMode;
+        private bool _isNewSketchCircleMode;
+        private bool _isNewSketchPointMode;
+        private bool _isNewSketchPointRefMode;
+        private bool _isMeasureMode;
+        private bool _isSmartDimensionMode;
+        private bool _isOffsetLineMode;
+        private bool _isTrimMode;
+        private bool _isPlanoPerpendicularLinhaMode;
+
+        // Arrastos: Alt+Direito, esferas do plano, linha, circunferencia e etiqueta MI
+        private bool _isAltResizing;
+        private bool _isAltDraggingCorner;
+        private bool _isAltDraggingEdge;
+        private SphereVisual3D _altDraggingCornerSphere;
+        private SphereVisual3D _altDraggingEdgeSphere;
+        private string _altDraggingEdgeOrientation;
+        private Point3D _altStartHit;
+        private double _altStartDistance;
+        private double _altStartHalfU;
+        private double _altStartHalfV;
+        private bool _prevIsZoomEnabled;
+        private bool _prevIsPanEnabled;
+        private bool _prevIsRotationEnabled;
+        private bool _isDirectSphereDrag;
+        private bool _isDirectDragCorner;
+        private bool _isDirectDragEdge;
+        private ModelVisual3D _directDragPlaneMesh;
+        private string _directDragEdgeOrientation;
+        private bool _prevIsZoomEnabled_Direct;
+        private bool _prevIsPanEnabled_Direct;
+        private bool _prevIsRotationEnabled_Direct;
+        private bool _isDraggingPlane;
+        private bool _isDraggingLinePoint;
+        private string _lineDragPointType;
+        private SketchGeometryEntry _lineDragGeo;
+        private SketchEntry _lineDragSketch;
+        private Point3D _lineDragOrigP1;
+        private Point3D _lineDragOrigP2;
+        private Point3D _lineDragStartHit;
+        private bool _lineDragEndpointIsFree;
+        private bool _lineDragPrevIsZoomEnabled;
+        private bool _lineDragPrevIsPanEnabled;
+        private bool _lineDragPrevIsRotationEnabled;
+        private bool _isDraggingCirclePoint;
+        private string _circleDragPointType;
+        private SketchGeometryEntry _circleDragGeo;
+        private SketchEntry _circleDragSketch;
+        private Point3D _circleDragOrigCenter;
+        private double _circleDragOrigRadius;
+        private Point3D _circleDragStartHit;
+        private bool _circleDragPrevIsZoomEnabled;
+        private bool _circleDragPrevIsPanEnabled;
+        private bool _circleDragPrevIsRotationEnabled;
+        private bool _isDraggingSmartAnnotation;
+        private BillboardTextVisual3D _draggedAnnotation;
+        private SketchGeometryEntry _draggedAnnotationGeo;
+        private SketchEntry _draggedAnnotationSketch;
+        private LinesVisual3D _draggedAnnotationLeaderLine;
+        private Point3D _annotationDragStartHit;
+        private Point3D _annotationDragOrigPos;
+        private bool _annotationDragPrevIsZoomEnabled;
+        private bool _annotationDragPrevIsPanEnabled;
+        private bool _annotationDragPrevIsRotationEnabled;
+
+        // Destaque (hover) e selecao: arestas STL, linhas e circunferencias
+        private bool _hasHighlightedEdge;
+        private Point3D _highlightedEdgeP1;
+        private Point3D _highlightedEdgeP2;
+        private GeometryModel3D _highlightedEdgeModel;
+        private LinesVisual3D _edgeHighlightVisual;
+        private bool _hasSelectedEdge;
+        private bool _hasHighlightedLine;
+        private SketchGeometryEntry _highlightedLineGeo;
+        private SketchEntry _highlightedLineSketch;
+        private LinesVisual3D _lineHighlightOverlay;
+        private Color _lineOriginalColor;
+        private double _lineOriginalThickness;
+        private bool _hasSelectedLine;
+        private SketchGeometryEntry _selectedLineGeo;
+        private SketchEntry _selectedLineSketch;
+        private LinesVisual3D _lineSelectionOverlay;
+        private bool _hasHighlightedCircle;
+        private SketchGeometryEntry _highlightedCircleGeo;
+        private SketchEntry _highlightedCircleSketch;
+        private LinesVisual3D _circleHighlightOverlay;
+        private PointsVisual3D _circleHighlightCenterMarker;
+        private Color _circleOriginalColor;
+        private double _circleOriginalThickness;
+        private bool _hasSelectedCircle;
+        private SketchGeometryEntry _selectedCircleGeo;
+        private SketchEntry _selectedCircleSketch;
+        private LinesVisual3D _circleSelectionOverlay;
+        private PointsVisual3D _selectedCircleCenterMarker;
+
+        // Offset de linha
+        private SketchGeometryEntry _offsetSourceLine;
+        private SketchEntry _offsetSourceSketch;
+        private Point3D _offsetSourceP1;
+        private Point3D _offsetSourceP2;
+        private double _offsetDistance;
+        private Vector3D _offsetNormalNoPlano;
+        private LinesVisual3D _offsetPreviewVisual;
+
+        // Esboco: linha em construcao e snap
+        private Point3D? _sketchLineFirstPoint;
+        private ModelVisual3D _sketchLineFirstPointMarker;
+        private LinesVisual3D _linePreviewVisual;
+        private PointsVisual3D _snapIndicatorMarker;
+        private Point3D? _lastSnapPoint;
+
+        // Medicao
+        private LinesVisual3D _measureLine;
+        private MeasureResultWindow _measureResultWindow;
+
+        // Arquivo e hospedeiro (SIA)
+        private string _currentProjectPath;
+        private string _projectFileId;
+        private string _stlPath;
+        private int _sensorId;
+        private string _connectionString;
+
+        private QuickAccessWindow _quickAccessWindow;
+        private DateTime? _lastSpacePressTimestamp;
+        private bool _isCameraChangedHandlerRegisteredMI;
+        private static bool _temaFluent8SIMCarregado;
 
         public MainWindow()
         {

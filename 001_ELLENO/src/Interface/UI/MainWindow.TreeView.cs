@@ -699,7 +699,7 @@ namespace _ELLENO
             var selectedItem = treeAcoes.SelectedItem as TreeViewItem;
             if (selectedItem == null) return;
 
-            string header = selectedItem.Header as string;
+            string header = (selectedItem.Header as string)?.Split(new[] { "] " }, 2, StringSplitOptions.None).Last();
             if (header == null || !header.StartsWith("Sensor ")) return;
 
             string[] parts = header.Split(' ');
