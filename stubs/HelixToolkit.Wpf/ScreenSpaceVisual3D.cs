@@ -9,19 +9,31 @@ namespace HelixToolkit.Wpf
     /// <summary>
     /// Base dos visuais medidos em pixels (linhas, pontos, textos): a cada quadro em que a camera, o tamanho
     /// da tela ou o proprio visual mudaram, refaz a malha voltada para a camera com o tamanho certo no mundo.
+    /// Points e Color servem as linhas e os pontos.
     /// </summary>
     public abstract class ScreenSpaceVisual3D : ModelVisual3D
     {
         private object _ultimaVista;
         private bool _alterado = true;
+        private Color _color = Colors.Black;
 
         protected ScreenSpaceVisual3D()
         {
             Modelo = new GeometryModel3D();
             Content = Modelo;
+            Points.Changed += (s, e) => MarcarAlterado();
+            PintarCom(new SolidColorBrush(_color));
         }
 
         protected GeometryModel3D Modelo { get; }
+
+        public Point3DCollection Points { get; } = new Point3DCollection();
+
+        public Color Color
+        {
+            get { return _color; }
+            set { _color = value; PintarCom(new SolidColorBrush(value)); }
+        }
 
         protected void MarcarAlterado()
         {
@@ -115,22 +127,7 @@ namespace HelixToolkit.Wpf
     /// <summary>Segmentos de reta (pares de pontos em Points) com espessura em pixels.</summary>
     public class LinesVisual3D : ScreenSpaceVisual3D
     {
-        private Color _color = Colors.Black;
         private double _thickness = 1;
-
-        public LinesVisual3D()
-        {
-            Points.Changed += (s, e) => MarcarAlterado();
-            PintarCom(new SolidColorBrush(_color));
-        }
-
-        public Point3DCollection Points { get; } = new Point3DCollection();
-
-        public Color Color
-        {
-            get { return _color; }
-            set { _color = value; PintarCom(new SolidColorBrush(value)); }
-        }
 
         public double Thickness
         {
@@ -157,22 +154,7 @@ namespace HelixToolkit.Wpf
     /// <summary>Pontos desenhados como quadrados de Size pixels.</summary>
     public class PointsVisual3D : ScreenSpaceVisual3D
     {
-        private Color _color = Colors.Black;
         private double _size = 4;
-
-        public PointsVisual3D()
-        {
-            Points.Changed += (s, e) => MarcarAlterado();
-            PintarCom(new SolidColorBrush(_color));
-        }
-
-        public Point3DCollection Points { get; } = new Point3DCollection();
-
-        public Color Color
-        {
-            get { return _color; }
-            set { _color = value; PintarCom(new SolidColorBrush(value)); }
-        }
 
         public double Size
         {
