@@ -68,8 +68,8 @@ namespace HelixToolkit.Wpf
             Reconstruir(new Projecao(camera, vista.Viewport.Width));
         }
 
-        /// <summary>Eixos da tela no mundo e tamanho de um pixel no mundo, para a camera atual.</summary>
-        protected sealed class Projecao
+        /// <summary>Eixos da tela no mundo e tamanho de um pixel no mundo, para a camera atual (tambem para o HelixViewport3D).</summary>
+        protected internal sealed class Projecao
         {
             private readonly ProjectionCamera _camera;
             private readonly double _larguraPixels;
