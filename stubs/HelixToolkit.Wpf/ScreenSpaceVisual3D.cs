@@ -68,7 +68,7 @@ namespace HelixToolkit.Wpf
             Reconstruir(new Projecao(camera, vista.Viewport.Width));
         }
 
-        /// <summary>Eixos da tela no mundo e tamanho de um pixel no mundo, para a camera atual (tambem para o HelixViewport3D).</summary>
+        /// <summary>Eixos da tela no mundo e tamanho de um pixel no mundo, para a camera atual (tambem para o HelixViewport3D e o GetRay).</summary>
         protected internal sealed class Projecao
         {
             private readonly ProjectionCamera _camera;

@@ -43,11 +43,8 @@ namespace HelixToolkit.Wpf
             double largura = viewport.ActualWidth, altura = viewport.ActualHeight;
             if (camera == null || largura <= 0 || altura <= 0) return null;
 
-            Vector3D frente = camera.LookDirection;
-            frente.Normalize();
-            Vector3D direita = Vector3D.CrossProduct(frente, camera.UpDirection);
-            direita.Normalize();
-            Vector3D cima = Vector3D.CrossProduct(direita, frente);
+            var projecao = new ScreenSpaceVisual3D.Projecao(camera, largura);
+            Vector3D frente = projecao.Frente, direita = projecao.Direita, cima = projecao.Cima;
 
             double x = 2 * position.X / largura - 1;
             double y = 1 - 2 * position.Y / altura;
