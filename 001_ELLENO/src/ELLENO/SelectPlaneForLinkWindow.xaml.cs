@@ -41,7 +41,10 @@ namespace _ELLENO
 
             lstPlanos.SelectionChanged += LstPlanos_SelectionChanged;
             if (_onSelectionChanged != null && selectedItemIndex >= 0)
-                _onSelectionChanged(_planeIndices[selectedItemIndex], true);
+            {
+                _lastNotifiedIndex = _planeIndices[selectedItemIndex];
+                _onSelectionChanged(_lastNotifiedIndex, true);
+            }
         }
 
         private void LstPlanos_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
