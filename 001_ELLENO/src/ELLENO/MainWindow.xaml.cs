@@ -1,805 +1,751 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using HelixToolkit.Wpf;
+using IOPath = System.IO.Path;
+
 namespace _ELLENO
 {
-    public partial class MainWindow : System.Windows.Window
+    public partial class MainWindow : Window
     {
-        private void IniciarDragEtiquetaMI(HelixToolkit.Wpf.BillboardTextVisual3D annotation, MainWindow.SketchGeometryEntry geo, MainWindow.SketchEntry sketch, HelixToolkit.Wpf.LinesVisual3D leaderLine, System.Windows.Media.Media3D.Point3D hitOnPlane)
+        // ================================================================
+        // HELPERS — Detecção precisa de hits em SphereVisual3D
+        // ================================================================
+
+        private SphereVisual3D BuscarHitSensorNaListaDeHits(IList<Viewport3DHelper.HitResult> hits)
         {
-            _isDraggingSmartAnnotation = true;
-            _draggedAnnotation = annotation;
-            _draggedAnnotationGeo = geo;
-            _draggedAnnotationSketch = sketch;
-            _draggedAnnotationLeaderLine = leaderLine;
-            _annotationDragStartHit = hitOnPlane;
-            _annotationDragOrigPos = annotation.Position;
-            
-            _annotationDragPrevIsZoomEnabled = viewport.IsZoomEnabled;
-            _annotationDragPrevIsPanEnabled = viewport.IsPanEnabled;
-            _annotationDragPrevIsRotationEnabled = viewport.IsRotationEnabled;
-            viewport.IsZoomEnabled = false;
-            viewport.IsPanEnabled = false;
-            viewport.IsRotationEnabled = false;
-            viewport.CaptureMouse();
+            if (hits == null || hits.Count == 0) return null;
+            if (_sensorMarkers == null || _sensorMarkers.Count == 0) return null;
+
+            for (int i = 0; i < hits.Count; i++)
+            {
+                var h = hits[i];
+                if (h == null) continue;
+
+                var sphere = h.Visual as SphereVisual3D;
+                if (sphere != null && _sensorMarkers.Contains(sphere))
+                    return sphere;
+            }
+
+            return null;
         }
 
-        private void ProcessarDragEtiquetaMIMove(System.Windows.Point pos)
+        // ================================================================
+        // HELPERS — Localizar plano pelo hit
+        // ================================================================
+
+        private ModelVisual3D GetPlaneFromHit(Viewport3DHelper.HitResult hit)
         {
-            if (!_isDraggingSmartAnnotation || _draggedAnnotation == null) return;
-            if (_draggedAnnotationSketch == null) return;
+            if (hit == null) return null;
 
-            System.Windows.Media.Media3D.Point3D? hitOnPlane = ProjetarCursorNoPlanoDoEsbocoMI(pos, _draggedAnnotationSketch);
-            if (hitOnPlane == null) return;
+            var mesh = hit.Visual as ModelVisual3D;
+            if (mesh != null && _planeComponents.ContainsKey(mesh))
+                return mesh;
 
-            System.Windows.Media.Media3D.Vector3D delta = hitOnPlane.Value - _annotationDragStartHit;
-            System.Windows.Media.Media3D.Point3D novaPos = new System.Windows.Media.Media3D.Point3D(
-                _annotationDragOrigPos.X + delta.X,
-                _annotationDragOrigPos.Y + delta.Y,
-                _annotationDragOrigPos.Z + delta.Z);
-            _draggedAnnotation.Position = novaPos;
+            var grid = hit.Visual as LinesVisual3D;
+            if (grid != null)
+            {
+                foreach (var kv in _planeComponents)
+                    if (kv.Value.Grid == grid) return kv.Key;
+            }
 
-            _smartDimAnnotationOriginalPos[_draggedAnnotation] = novaPos;
+            var sph = hit.Visual as SphereVisual3D;
+            if (sph != null)
+            {
+                foreach (var kv in _planeComponents)
+                    if (kv.Value.CornerSpheres.Contains(sph) || kv.Value.EdgeSpheres.Contains(sph))
+                        return kv.Key;
+            }
 
-            AtualizarLeaderLineDuranteDrag(novaPos);
+            return null;
         }
 
-        private void AtualizarLeaderLineDuranteDrag(System.Windows.Media.Media3D.Point3D novaPosicaoEtiqueta)
+        // ================================================================
+        // HELPERS — Localizar plano dono de uma esfera (todos os planos)
+        // ================================================================
+
+        private ModelVisual3D FindPlaneOwnerOfSphere(SphereVisual3D sph, out bool isCorner,
+                                                     out int cornerIndex,
+                                                     out bool isEdge,
+                                                     out string edgeOrientation)
         {
-            if (_draggedAnnotationLeaderLine == null) return;
-            if (_draggedAnnotationGeo == null) return;
+            isCorner = false;
+            cornerIndex = -1;
+            isEdge = false;
+            edgeOrientation = null;
 
-            System.Windows.Media.Media3D.Point3D pontoProximo;
-            
-            if (_draggedAnnotationGeo.Type == "Linha")
+            if (sph == null) return null;
+
+            foreach (var kv in _planeComponents)
             {
-                pontoProximo = CalcularPontoProximoNaLinhaParaLeaderLine(_draggedAnnotationGeo, novaPosicaoEtiqueta);
-            }
-            else
-            {
-                System.Windows.Media.Media3D.Point3D geoCentro = _draggedAnnotationGeo.Center;
-                double raio = _draggedAnnotationGeo.Radius;
+                var comps = kv.Value;
 
-                System.Windows.Media.Media3D.Vector3D direcao = novaPosicaoEtiqueta - geoCentro;
-                System.Windows.Media.Media3D.Vector3D? planeNormal = ObterNormalDoPlanoDoEsboco(_draggedAnnotationSketch);
-                if (planeNormal != null) direcao = ProjetarDirecaoNoPlano(direcao, planeNormal.Value);
-                if (direcao.Length < 1e-12) direcao = new System.Windows.Media.Media3D.Vector3D(0, 1, 0);
-                
-                System.Windows.Media.Media3D.Vector3D dirNorm = direcao;
-                dirNorm.Normalize();
-
-                double extremoDist = raio * 1.008;
-                pontoProximo = geoCentro + dirNorm * extremoDist;
-            }
-
-            _draggedAnnotationLeaderLine.Points.Clear();
-            _draggedAnnotationLeaderLine.Points.Add(pontoProximo);
-            _draggedAnnotationLeaderLine.Points.Add(novaPosicaoEtiqueta);
-        }
-
-        private void FinalizarDragEtiquetaMI()
-        {
-            if (!_isDraggingSmartAnnotation) return;
-            _isDraggingSmartAnnotation = false;
-            viewport.IsZoomEnabled = _annotationDragPrevIsZoomEnabled;
-            viewport.IsPanEnabled = _annotationDragPrevIsPanEnabled;
-            viewport.IsRotationEnabled = _annotationDragPrevIsRotationEnabled;
-            try { viewport.ReleaseMouseCapture(); } catch { }
-            RegistrarAcao("Medicao", $"Etiqueta de dimensao movida para {_draggedAnnotation?.Position}");
-            _draggedAnnotation = null;
-            _draggedAnnotationGeo = null;
-            _draggedAnnotationSketch = null;
-            _draggedAnnotationLeaderLine = null;
-        }
-
-        private void MenuOffsetLinha_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            IniciarModoOffsetLinha();
-        }
-
-        private void IniciarModoOffsetLinha()
-        {
-            if (!ValidarPreCondicoesOffset()) return;
-            ConfigurarEstadoOffset();
-        }
-
-        private bool ValidarPreCondicoesOffset()
-        {
-            if (_activeSketch == null)
-            {
-                System.Windows.MessageBox.Show("Crie ou selecione um esboco antes de usar o Offset.");
-                return false;
-            }
-
-            if (_activeSketch.LinkedPlane == null || !_planeComponents.ContainsKey(_activeSketch.LinkedPlane))
-            {
-                System.Windows.MessageBox.Show("O esboco ativo nao possui plano vinculado valido.");
-                return false;
-            }
-
-            if (!_hasSelectedLine || _selectedLineGeo == null || _selectedLineSketch == null)
-            {
-                System.Windows.MessageBox.Show("Selecione uma linha de esboco antes de usar o Offset.");
-                return false;
-            }
-
-            if ((_selectedLineGeo.EdgeP2 - _selectedLineGeo.EdgeP1).Length < 1e-09)
-            {
-                System.Windows.MessageBox.Show("A linha selecionada tem comprimento insuficiente para offset.");
-                return false;
-            }
-
-            return true;
-        }
-
-        private void ConfigurarEstadoOffset()
-        {
-            DesativarTodosModosAtivos();
-            _offsetSourceLine = _selectedLineGeo;
-            _offsetSourceSketch = _selectedLineSketch;
-            _offsetSourceP1 = _selectedLineGeo.EdgeP1;
-            _offsetSourceP2 = _selectedLineGeo.EdgeP2;
-            _offsetDistance = 0.0;
-            _offsetSide = 1;
-            CalcularNormalOffsetNoPlano();
-            _isOffsetLineMode = true;
-            RegistrarAcao("Offset", $"Modo Offset ativado para {_offsetSourceLine.Name} — mova o cursor para definir lado e distancia");
-        }
-
-        private void CalcularNormalOffsetNoPlano()
-        {
-            if (_activeSketch.LinkedPlane == null ||
-                !_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var comps))
-            {
-                _offsetNormalNoPlano = new System.Windows.Media.Media3D.Vector3D(0, 1, 0);
-                return;
-            }
-
-            System.Windows.Media.Media3D.Vector3D direcaoLinha = _offsetSourceP2 - _offsetSourceP1;
-            if (direcaoLinha.Length < 1e-12)
-            {
-                _offsetNormalNoPlano = new System.Windows.Media.Media3D.Vector3D(0, 1, 0);
-                return;
-            }
-            direcaoLinha.Normalize();
-
-            System.Windows.Media.Media3D.Vector3D normalPlano = comps.Normal;
-            normalPlano.Normalize();
-
-            System.Windows.Media.Media3D.Vector3D candidato = System.Windows.Media.Media3D.Vector3D.CrossProduct(direcaoLinha, normalPlano);
-
-            if (candidato.Length < 1e-12)
-            {
-                _offsetNormalNoPlano = new System.Windows.Media.Media3D.Vector3D(0, 1, 0);
-                return;
-            }
-            candidato.Normalize();
-            _offsetNormalNoPlano = candidato;
-        }
-
-        private void AtualizarOffsetPreview(System.Windows.Point pos)
-        {
-            if (!_isOffsetLineMode || _offsetSourceLine == null)
-            {
-                LimparOffsetPreview();
-                return;
-            }
-
-            if (_activeSketch == null || _activeSketch.LinkedPlane == null)
-            {
-                LimparOffsetPreview();
-                return;
-            }
-
-            if (!_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var comps))
-            {
-                LimparOffsetPreview();
-                return;
-            }
-
-            System.Windows.Media.Media3D.Point3D? hit = ProjetarCursorNoPlanoOffset(pos, comps);
-            if (hit == null)
-            {
-                LimparOffsetPreview();
-                return;
-            }
-
-            CalcularDistanciaELadoOffset(hit.Value);
-
-            if (System.Math.Abs(_offsetDistance) < 1e-09)
-            {
-                LimparOffsetPreview();
-                return;
-            }
-
-            DesenharOffsetPreview();
-        }
-
-        private System.Windows.Media.Media3D.Point3D? ProjetarCursorNoPlanoOffset(System.Windows.Point pos, PlaneComponents comps)
-        {
-            Ray3D? ray = Viewport3DHelperLocal.Point2Ray(viewport, pos);
-            if (ray == null) return null;
-
-            Ray3D r = ray.Value;
-            Plane3D plane = new Plane3D(comps.Origin, comps.Normal);
-            return plane.IntersectRay(r);
-        }
-
-        private void CalcularDistanciaELadoOffset(System.Windows.Media.Media3D.Point3D pontoNoPlano)
-        {
-            System.Windows.Media.Media3D.Point3D meioLinha = new System.Windows.Media.Media3D.Point3D(
-                (_offsetSourceP1.X + _offsetSourceP2.X) / 2.0,
-                (_offsetSourceP1.Y + _offsetSourceP2.Y) / 2.0,
-                (_offsetSourceP1.Z + _offsetSourceP2.Z) / 2.0);
-
-            System.Windows.Media.Media3D.Vector3D vetorMeioLinhaParaPonto = pontoNoPlano - meioLinha;
-            double distanciaComSinal = System.Windows.Media.Media3D.Vector3D.DotProduct(vetorMeioLinhaParaPonto, _offsetNormalNoPlano);
-
-            _offsetSide = distanciaComSinal >= 0 ? 1 : -1;
-            _offsetDistance = System.Math.Abs(distanciaComSinal);
-        }
-
-        private void DesenharOffsetPreview()
-        {
-            LimparOffsetPreview();
-
-            System.Windows.Media.Media3D.Vector3D deslocamento = _offsetNormalNoPlano * _offsetDistance * _offsetSide;
-
-            System.Windows.Media.Media3D.Point3D offsetP1 = new System.Windows.Media.Media3D.Point3D(
-                _offsetSourceP1.X + deslocamento.X,
-                _offsetSourceP1.Y + deslocamento.Y,
-                _offsetSourceP1.Z + deslocamento.Z);
-
-            System.Windows.Media.Media3D.Point3D offsetP2 = new System.Windows.Media.Media3D.Point3D(
-                _offsetSourceP2.X + deslocamento.X,
-                _offsetSourceP2.Y + deslocamento.Y,
-                _offsetSourceP2.Z + deslocamento.Z);
-
-            _offsetPreviewVisual = new HelixToolkit.Wpf.LinesVisual3D
-            {
-                Color = OffsetPreviewColor,
-                Thickness = 1.5
-            };
-
-            CriarSegmentosTracejadosOffset(offsetP1, offsetP2);
-
-            viewport.Children.Add(_offsetPreviewVisual);
-        }
-
-        private void CriarSegmentosTracejadosOffset(System.Windows.Media.Media3D.Point3D p1, System.Windows.Media.Media3D.Point3D p2)
-        {
-            if (_offsetPreviewVisual == null) return;
-
-            System.Windows.Media.Media3D.Vector3D dir = p2 - p1;
-            int segments = 24;
-
-            for (int i = 0; i < segments; i += 2)
-            {
-                double t1 = (double)i / segments;
-                double t2 = (double)(i + 1) / segments;
-
-                System.Windows.Media.Media3D.Point3D s1 = p1 + dir * t1;
-                System.Windows.Media.Media3D.Point3D s2 = p1 + dir * t2;
-
-                _offsetPreviewVisual.Points.Add(s1);
-                _offsetPreviewVisual.Points.Add(s2);
-            }
-        }
-
-        private void LimparOffsetPreview()
-        {
-            if (_offsetPreviewVisual != null)
-            {
-                if (viewport.Children.Contains(_offsetPreviewVisual))
+                int ci = comps.CornerSpheres.IndexOf(sph);
+                if (ci >= 0)
                 {
-                    viewport.Children.Remove(_offsetPreviewVisual);
+                    isCorner = true;
+                    cornerIndex = ci;
+                    return kv.Key;
                 }
-                _offsetPreviewVisual = null;
-            }
-        }
 
-        private void ProcessarConfirmacaoOffset(System.Windows.Media.Media3D.Point3D hit)
-        {
-            if (!_isOffsetLineMode || _offsetSourceLine == null) return;
-            if (_activeSketch == null || _activeSketch.LinkedPlane == null)
-            {
-                FinalizarModoOffset();
-                return;
-            }
-
-            if (!_planeComponents.TryGetValue(_activeSketch.LinkedPlane, out var comps))
-            {
-                FinalizarModoOffset();
-                return;
-            }
-
-            System.Windows.Media.Media3D.Point3D pontoNoPlano = ProjectToPlane(hit, comps.Origin, comps.Normal);
-
-            CalcularDistanciaELadoOffset(pontoNoPlano);
-
-            if (System.Math.Abs(_offsetDistance) < 1e-09)
-            {
-                _offsetDistance = 1.0;
-            }
-
-            SolicitarDistanciaECriarOffset();
-        }
-
-        private void SolicitarDistanciaECriarOffset()
-        {
-            LimparOffsetPreview();
-
-            string input = PedirTextoAoUsuario("Distancia do Offset", "Informe a distancia do offset:", _offsetDistance.ToString("0.######"));
-
-            if (input == null)
-            {
-                FinalizarModoOffset();
-                return;
-            }
-
-            if (!double.TryParse(input.Replace(',', '.'),
-                System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture,
-                out double distancia) || distancia <= 0.0)
-            {
-                System.Windows.MessageBox.Show("Valor invalido. Informe um numero positivo.");
-                FinalizarModoOffset();
-                return;
-            }
-
-            _offsetDistance = distancia;
-            CriarLinhaOffset();
-        }
-
-        private void CriarLinhaOffset()
-        {
-            CalcularPontosOffset(out System.Windows.Media.Media3D.Point3D offsetP1, out System.Windows.Media.Media3D.Point3D offsetP2);
-
-            double comprimentoOriginal = (offsetP2 - offsetP1).Length;
-
-            if (comprimentoOriginal < 1e-09)
-            {
-                System.Windows.MessageBox.Show("A linha offset resultante tem comprimento insuficiente.");
-                FinalizarModoOffset();
-                return;
-            }
-
-            RegistrarUndoOffset();
-            CriarLinhaNoEsboco(offsetP1, offsetP2);
-
-            RegistrarAcao("Offset", $"Linha offset criada (Dist={_offsetDistance:0.######}, Comp={comprimentoOriginal:0.######}) no {_activeSketch.Name}");
-
-            FinalizarModoOffset();
-            PopulateDesignTree();
-        }
-
-        private void CalcularPontosOffset(out System.Windows.Media.Media3D.Point3D offsetP1, out System.Windows.Media.Media3D.Point3D offsetP2)
-        {
-            System.Windows.Media.Media3D.Vector3D deslocamento = _offsetNormalNoPlano * _offsetDistance * _offsetSide;
-
-            offsetP1 = new System.Windows.Media.Media3D.Point3D(
-                _offsetSourceP1.X + deslocamento.X,
-                _offsetSourceP1.Y + deslocamento.Y,
-                _offsetSourceP1.Z + deslocamento.Z);
-
-            offsetP2 = new System.Windows.Media.Media3D.Point3D(
-                _offsetSourceP2.X + deslocamento.X,
-                _offsetSourceP2.Y + deslocamento.Y,
-                _offsetSourceP2.Z + deslocamento.Z);
-        }
-
-        private void RegistrarUndoOffset()
-        {
-            int geoCountAntes = _activeSketch.Geometries.Count;
-            SketchEntry sketchRef = _activeSketch;
-
-            PushUndo("Offset Linha", () =>
-            {
-                if (sketchRef.Geometries.Count > geoCountAntes)
+                if (comps.EdgeSpheres.Contains(sph))
                 {
-                    SketchGeometryEntry geo = sketchRef.Geometries[sketchRef.Geometries.Count - 1];
-                    if (geo.Visual != null && viewport != null && viewport.Children.Contains(geo.Visual))
-                    {
-                        viewport.Children.Remove(geo.Visual);
-                    }
-                    sketchRef.Geometries.RemoveAt(sketchRef.Geometries.Count - 1);
+                    isEdge = true;
+                    string ori;
+                    edgeOrientation = comps.EdgeOrientation.TryGetValue(sph, out ori) ? ori : "U";
+                    return kv.Key;
+                }
+            }
+
+            return null;
+        }
+
+        // ================================================================
+        // HELPERS — Carregar variáveis globais do plano a partir do dicionário
+        // ================================================================
+
+        private void LoadPlaneGlobalsFrom(ModelVisual3D planoMesh)
+        {
+            if (planoMesh == null) return;
+
+            PlaneComponents p;
+            if (!_planeComponents.TryGetValue(planoMesh, out p)) return;
+
+            _planeOrigin = p.Origin;
+            _planeNormal = p.Normal;
+            _planeU = p.U;
+            _planeV = p.V;
+            _planeHalfUPos = p.HalfUPos;
+            _planeHalfUNeg = p.HalfUNeg;
+            _planeHalfVPos = p.HalfVPos;
+            _planeHalfVNeg = p.HalfVNeg;
+
+            _planeCornerSpheres = p.CornerSpheres.ToList();
+            _planeEdgeSpheres = p.EdgeSpheres.ToList();
+            _edgeOrientation = p.EdgeOrientation.ToDictionary(
+                                 k => k.Key, v => v.Value);
+        }
+
+        // ================================================================
+        // HELPERS — Sistema de vínculo Plano <-> STLs
+        // ================================================================
+
+        private bool IsPlaneLinked(ModelVisual3D m)
+        {
+            return _linkedPlanes.Any(lp => lp.PlaneMesh == m);
+        }
+
+        private PlaneLink GetPlaneLink(ModelVisual3D m)
+        {
+            return _linkedPlanes.FirstOrDefault(lp => lp.PlaneMesh == m);
+        }
+
+        private void RemoverVinculoDoPlano(ModelVisual3D m)
+        {
+            if (m == null) return;
+            var existing = _linkedPlanes.FirstOrDefault(lp => lp.PlaneMesh == m);
+            if (existing != null)
+                _linkedPlanes.Remove(existing);
+        }
+
+        private void ApplyLinkedPlaneTranslationToStl(Vector3D translation, ModelVisual3D planoMesh)
+        {
+            var link = GetPlaneLink(planoMesh);
+            if (link == null) return;
+            if (translation.Length < 0.0001) return;
+
+            foreach (int si in link.LinkedStlIndices)
+            {
+                if (si < 0 || si >= _stlModels.Count) continue;
+                var stlEntry = _stlModels[si];
+                if (stlEntry.ModelGroup == null) continue;
+
+                var group = EnsureTransformGroup(stlEntry.ModelGroup);
+                group.Children.Add(new TranslateTransform3D(translation.X, translation.Y, translation.Z));
+
+                ApplySensorTranslationForStl(si, translation);
+            }
+        }
+
+        private void ApplyLinkedPlaneRotationToStl(Vector3D oldN, Vector3D newN,
+                                                    Point3D center, ModelVisual3D pm)
+        {
+            var link = GetPlaneLink(pm);
+            if (link == null) return;
+
+            var rot = CalculateRotationBetweenVectors(oldN, newN);
+            if (Math.Abs(rot.Angle) < 0.001) return;
+
+            foreach (int si in link.LinkedStlIndices)
+            {
+                if (si < 0 || si >= _stlModels.Count) continue;
+                var stlEntry = _stlModels[si];
+                if (stlEntry.ModelGroup == null) continue;
+
+                var group = EnsureTransformGroup(stlEntry.ModelGroup);
+                group.Children.Add(new TranslateTransform3D(-center.X, -center.Y, -center.Z));
+                group.Children.Add(new RotateTransform3D(rot));
+                group.Children.Add(new TranslateTransform3D(center.X, center.Y, center.Z));
+
+                ApplySensorRotationForStl(si, rot, center);
+            }
+
+            PlaneComponents p;
+            if (_planeComponents.TryGetValue(pm, out p))
+                link.LastNormal = p.Normal;
+        }
+
+        private void ApplyLinkedPlaneEulerRotationToStl(double dX, double dY, double dZ,
+                                                         Point3D center, ModelVisual3D pm)
+        {
+            var link = GetPlaneLink(pm);
+            if (link == null) return;
+            if (Math.Abs(dX) < 0.001 && Math.Abs(dY) < 0.001 && Math.Abs(dZ) < 0.001) return;
+
+            foreach (int si in link.LinkedStlIndices)
+            {
+                if (si < 0 || si >= _stlModels.Count) continue;
+                var stlEntry = _stlModels[si];
+                if (stlEntry.ModelGroup == null) continue;
+
+                var group = EnsureTransformGroup(stlEntry.ModelGroup);
+                group.Children.Add(new TranslateTransform3D(-center.X, -center.Y, -center.Z));
+
+                if (Math.Abs(dX) >= 0.001)
+                    group.Children.Add(new RotateTransform3D(
+                        new AxisAngleRotation3D(new Vector3D(1, 0, 0), dX)));
+                if (Math.Abs(dY) >= 0.001)
+                    group.Children.Add(new RotateTransform3D(
+                        new AxisAngleRotation3D(new Vector3D(0, 1, 0), dY)));
+                if (Math.Abs(dZ) >= 0.001)
+                    group.Children.Add(new RotateTransform3D(
+                        new AxisAngleRotation3D(new Vector3D(0, 0, 1), dZ)));
+
+                group.Children.Add(new TranslateTransform3D(center.X, center.Y, center.Z));
+
+                ApplySensorEulerRotationForStl(si, dX, dY, dZ, center);
+            }
+        }
+
+        private void ApplySensorTranslationForStl(int stlIdx, Vector3D translation)
+        {
+            foreach (var kv in _sensorLinkedStl)
+            {
+                if (kv.Value != stlIdx) continue;
+                var sph = kv.Key;
+                sph.Center = new Point3D(sph.Center.X + translation.X,
+                                         sph.Center.Y + translation.Y,
+                                         sph.Center.Z + translation.Z);
+            }
+        }
+
+        private void ApplySensorEulerRotationForStl(int stlIdx, double dX, double dY, double dZ,
+                                                     Point3D center)
+        {
+            foreach (var kv in _sensorLinkedStl)
+            {
+                if (kv.Value != stlIdx) continue;
+                var sph = kv.Key;
+                sph.Center = center + RotacionarEuler(sph.Center - center, dX, dY, dZ);
+            }
+        }
+
+        // Rotacao Euler X -> Y -> Z (graus) de um vetor, como a aplicada aos STLs vinculados
+        private Vector3D RotacionarEuler(Vector3D v, double dX, double dY, double dZ)
+        {
+            if (Math.Abs(dX) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(1, 0, 0), dX * Math.PI / 180.0);
+            if (Math.Abs(dY) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(0, 1, 0), dY * Math.PI / 180.0);
+            if (Math.Abs(dZ) >= 0.001)
+                v = RotateVectorAroundAxis(v, new Vector3D(0, 0, 1), dZ * Math.PI / 180.0);
+            return v;
+        }
+
+        private void ApplySensorRotationForStl(int stlIdx, AxisAngleRotation3D rot, Point3D center)
+        {
+            if (Math.Abs(rot.Angle) < 0.001) return;
+
+            foreach (var kv in _sensorLinkedStl)
+            {
+                if (kv.Value != stlIdx) continue;
+                var sph = kv.Key;
+
+                Vector3D v = sph.Center - center;
+                double rad = rot.Angle * Math.PI / 180.0;
+                v = RotateVectorAroundAxis(v, rot.Axis, rad);
+                sph.Center = center + v;
+            }
+        }
+
+        // ================================================================
+        // HELPERS — Esbocos seguem o plano vinculado (como STLs e sensores)
+        // ================================================================
+
+        private void ApplySketchTranslationForPlane(ModelVisual3D planoMesh, Vector3D translation)
+        {
+            AplicarAosEsbocosDoPlano(planoMesh, p => p + translation);
+        }
+
+        private void ApplySketchEulerRotationForPlane(ModelVisual3D planoMesh, double dX, double dY, double dZ,
+                                                      Point3D center)
+        {
+            if (Math.Abs(dX) < 0.001 && Math.Abs(dY) < 0.001 && Math.Abs(dZ) < 0.001) return;
+            AplicarAosEsbocosDoPlano(planoMesh, p => center + RotacionarEuler(p - center, dX, dY, dZ));
+        }
+
+        private void AplicarAosEsbocosDoPlano(ModelVisual3D planoMesh, Func<Point3D, Point3D> mover)
+        {
+            foreach (var sketch in _sketches)
+            {
+                if (sketch.LinkedPlane != planoMesh) continue;
+                foreach (var geo in sketch.Geometries)
+                {
+                    geo.Center = mover(geo.Center);
+                    geo.EdgeP1 = mover(geo.EdgeP1);
+                    geo.EdgeP2 = mover(geo.EdgeP2);
+                }
+                ReconstruirVisuaisEsboco(sketch);
+                foreach (var geo in sketch.Geometries)
+                    AtualizarLeaderLinesMIParaGeometria(geo, sketch);
+            }
+            AtualizarLineSelectionVisuals();
+            AtualizarCircleSelectionVisualsDuranteDrag();
+        }
+
+        private Transform3DGroup EnsureTransformGroup(Model3DGroup modelGroup)
+        {
+            var g = modelGroup.Transform as Transform3DGroup;
+            if (g == null)
+            {
+                g = new Transform3DGroup();
+                modelGroup.Transform = g;
+            }
+            return g;
+        }
+
+        private void MostrarContextMenuVinculo(PlaneLink link, TreeViewItem treeItem,
+                                               MouseButtonEventArgs e)
+        {
+            var cm = new ContextMenu();
+
+            var miRenomear = new MenuItem { Header = "Renomear Vinculo..." };
+            miRenomear.Click += (s, ev) =>
+            {
+                var nome = PedirTextoAoUsuario("Renomear Vinculo", "Novo nome:", link.Name ?? "");
+                if (nome != null) { link.Name = nome; RegistrarAcao("Vinculo", "Vinculo renomeado para: " + nome); PopulateDesignTree(); }
+            };
+            cm.Items.Add(miRenomear);
+
+            var miEditarStls = new MenuItem { Header = "Editar STLs Vinculados..." };
+            miEditarStls.Click += (s, ev) =>
+            {
+                var stlNames = _stlModels.Select(sE => sE.Name ?? IOPath.GetFileName(sE.FilePath)).ToList();
+                var dlg = new SelectStlsForLinkWindow(stlNames, link.LinkedStlIndices) { Owner = this };
+                if (dlg.ShowDialog() == true && dlg.Confirmed)
+                {
+                    link.LinkedStlIndices = dlg.SelectedIndices;
+                    RegistrarAcao("Vinculo", "STLs vinculados atualizados");
                     PopulateDesignTree();
                 }
-            });
-        }
-
-        private void FinalizarModoOffset()
-        {
-            LimparOffsetPreview();
-
-            _isOffsetLineMode = false;
-            _offsetSourceLine = null;
-            _offsetSourceSketch = null;
-            _offsetDistance = 0.0;
-            _offsetSide = 1;
-        }
-
-        private void MenuPadraoCircular_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (_stlModels.Count == 0)
-            {
-                System.Windows.MessageBox.Show("Carregue pelo menos um modelo STL antes de criar um padrao circular.");
-                return;
-            }
-
-            System.Collections.Generic.List<string> nomes = new System.Collections.Generic.List<string>();
-            for (int i = 0; i < _stlModels.Count; i++)
-            {
-                nomes.Add(_stlModels[i].Name ?? System.IO.Path.GetFileNameWithoutExtension(_stlModels[i].FilePath));
-            }
-
-            System.Collections.Generic.List<int> initial = new System.Collections.Generic.List<int>();
-            if (_selectedStlEntry != null)
-            {
-                int idx = _stlModels.IndexOf(_selectedStlEntry);
-                if (idx >= 0) initial.Add(idx);
-            }
-
-            SelectStlsForLinkWindow selWin = new SelectStlsForLinkWindow(nomes, initial);
-            selWin.Owner = this;
-            selWin.Title = "Selecionar Entidades para Padrao Circular";
-
-            if (selWin.ShowDialog() != true || !selWin.Confirmed) return;
-            System.Collections.Generic.List<int> sourceIndices = selWin.SelectedIndices;
-            if (sourceIndices.Count == 0)
-            {
-                System.Windows.MessageBox.Show("Selecione ao menos uma entidade.");
-                return;
-            }
-
-            if (!ObterCircunferenciaDeReferencia(out System.Windows.Media.Media3D.Point3D circCenter, out double circRadius, out System.Windows.Media.Media3D.Vector3D circAxis))
-            {
-                System.Windows.MessageBox.Show("Nao foi possivel determinar a circunferencia de referencia.\nCrie uma circunferencia em um esboco ou defina um plano com circunferencia.");
-                return;
-            }
-
-            CircularPatternWindow dlg = new CircularPatternWindow(circRadius);
-            dlg.Owner = this;
-            if (dlg.ShowDialog() != true || !dlg.Confirmed) return;
-
-            ExecutarPadraoCircular(sourceIndices, circCenter, dlg.Raio, circAxis, dlg.Quantidade, dlg.AnguloTotal, dlg.AnguloInicial, dlg.EspacamentoIgual, dlg.EixoIndex, dlg.InstanciasIgnoradas);
-        }
-
-        private bool ObterCircunferenciaDeReferencia(out System.Windows.Media.Media3D.Point3D center, out double radius, out System.Windows.Media.Media3D.Vector3D axis)
-        {
-            center = new System.Windows.Media.Media3D.Point3D();
-            radius = 0;
-            axis = new System.Windows.Media.Media3D.Vector3D(0, 0, 1);
-
-            if (_activeSketch != null && _activeSketch.LinkedPlane != null && _planeComponents.TryGetValue(_activeSketch.LinkedPlane, out PlaneComponents comps))
-            {
-                axis = comps.Normal;
-
-                for (int g = _activeSketch.Geometries.Count - 1; g >= 0; g--)
-                {
-                    SketchGeometryEntry geo = _activeSketch.Geometries[g];
-                    if (geo.Type == "Circunferencia" && geo.Radius > 0)
-                    {
-                        center = geo.Center;
-                        radius = geo.Radius;
-                        return true;
-                    }
-                }
-            }
-
-            for (int s = _sketches.Count - 1; s >= 0; s--)
-            {
-                SketchEntry sketch = _sketches[s];
-                if (sketch.LinkedPlane != null && _planeComponents.TryGetValue(sketch.LinkedPlane, out PlaneComponents pc))
-                {
-                    for (int g = sketch.Geometries.Count - 1; g >= 0; g--)
-                    {
-                        SketchGeometryEntry geo = sketch.Geometries[g];
-                        if (geo.Type == "Circunferencia" && geo.Radius > 0)
-                        {
-                            center = geo.Center;
-                            radius = geo.Radius;
-                            axis = pc.Normal;
-                            return true;
-                        }
-                    }
-                }
-            }
-
-            return false;
-        }
-
-        private void ExecutarPadraoCircular(System.Collections.Generic.List<int> sourceStlIndices, System.Windows.Media.Media3D.Point3D center, double raio, System.Windows.Media.Media3D.Vector3D axisNormal, int quantidade, double anguloTotal, double anguloInicial, bool espacamentoIgual, int eixoIndex, System.Collections.Generic.List<int> instanciasIgnoradas)
-        {
-            System.Windows.Media.Media3D.Vector3D eixoRotacao = ResolverEixoRotacao(eixoIndex, axisNormal);
-            eixoRotacao.Normalize();
-
-            int padraoIndex = _circularPatterns.Count + 1;
-            CircularPatternEntry padrao = new CircularPatternEntry
-            {
-                Name = $"Padrao Circular {padraoIndex}",
-                Center = center,
-                Radius = raio,
-                Axis = eixoRotacao,
-                AnguloTotal = anguloTotal,
-                AnguloInicial = anguloInicial,
-                Quantidade = quantidade,
-                EspacamentoIgual = espacamentoIgual,
-                SourceStlIndices = new System.Collections.Generic.List<int>(sourceStlIndices)
             };
+            cm.Items.Add(miEditarStls);
 
-            double[] angulos = CalcularAngulosInstancias(quantidade, anguloTotal, anguloInicial, espacamentoIgual);
+            cm.Items.Add(new Separator());
 
-            int totalCriados = 0;
-            for (int i = 0; i < quantidade; i++)
+            var miExcluir = new MenuItem { Header = "Excluir Vinculo" };
+            miExcluir.Click += (s, ev) =>
             {
-                int instNum = i + 1;
-                bool ignorado = instanciasIgnoradas.Contains(instNum);
-                CircularPatternInstance inst = new CircularPatternInstance
-                {
-                    InstanceIndex = instNum,
-                    Angle = angulos[i],
-                    IsIgnored = ignorado
-                };
+                _linkedPlanes.Remove(link);
+                RegistrarAcao("Vinculo", (link.Name ?? "Vinculo") + " removido");
+                PopulateDesignTree();
+            };
+            cm.Items.Add(miExcluir);
 
-                if (!ignorado)
-                {
-                    double angRad = angulos[i] * System.Math.PI / 180.0;
+            cm.PlacementTarget = treeDesign;
+            cm.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
+            cm.IsOpen = true;
+        }
 
-                    for (int si = 0; si < sourceStlIndices.Count; si++)
-                    {
-                        int stlIdx = sourceStlIndices[si];
-                        if (stlIdx < 0 || stlIdx >= _stlModels.Count) continue;
+        private readonly Stack<UndoAction> _undoStack = new Stack<UndoAction>();
+        private readonly List<BillboardTextVisual3D> _smartDimensionAnnotations = new List<BillboardTextVisual3D>();
+        private readonly List<LinesVisual3D> _smartDimensionLeaderLines = new List<LinesVisual3D>();
+        private readonly Dictionary<BillboardTextVisual3D, SketchGeometryEntry> _smartDimAnnotationToGeo = new Dictionary<BillboardTextVisual3D, SketchGeometryEntry>();
+        private readonly Dictionary<BillboardTextVisual3D, SketchEntry> _smartDimAnnotationToSketch = new Dictionary<BillboardTextVisual3D, SketchEntry>();
+        private readonly Dictionary<BillboardTextVisual3D, LinesVisual3D> _smartDimAnnotationToLeader = new Dictionary<BillboardTextVisual3D, LinesVisual3D>();
+        private readonly Dictionary<BillboardTextVisual3D, Point3D> _smartDimAnnotationOriginalPos = new Dictionary<BillboardTextVisual3D, Point3D>();
+        private int _offsetSide = 1;
+        private readonly List<DateTime> _escPressTimestamps = new List<DateTime>();
+        private Model3DGroup _modelGroup = new Model3DGroup();
+        private readonly List<StlModelEntry> _stlModels = new List<StlModelEntry>();
+        private List<Point3D> _planePoints = new List<Point3D>();
+        private List<ModelVisual3D> _planeMeshes = new List<ModelVisual3D>();
+        private List<SphereVisual3D> _planeCornerSpheres = new List<SphereVisual3D>();
+        private List<SphereVisual3D> _planeEdgeSpheres = new List<SphereVisual3D>();
+        private Dictionary<SphereVisual3D, string> _edgeOrientation = new Dictionary<SphereVisual3D, string>();
+        private readonly List<ModelVisual3D> _currentPlaneCones = new List<ModelVisual3D>();
+        private List<SphereVisual3D> _sensorMarkers = new List<SphereVisual3D>();
+        private Dictionary<SphereVisual3D, string> _sensorNames = new Dictionary<SphereVisual3D, string>();
+        private Dictionary<SphereVisual3D, string> _sensorIds = new Dictionary<SphereVisual3D, string>();
+        private Dictionary<SphereVisual3D, int> _sensorLinkedStl = new Dictionary<SphereVisual3D, int>();
+        private Dictionary<SphereVisual3D, ModelVisual3D> _sensorLinkedPlane = new Dictionary<SphereVisual3D, ModelVisual3D>();
+        private double _sensorMoveStep = 0.05;
+        private int _altDraggingCornerIndex = -1;
+        private int _directDragCornerIndex = -1;
+        private readonly Dictionary<ModelVisual3D, PlaneComponents> _planeComponents = new Dictionary<ModelVisual3D, PlaneComponents>();
+        private readonly List<ModelVisual3D> _systemPlanes = new List<ModelVisual3D>();
+        private readonly List<PlaneLink> _linkedPlanes = new List<PlaneLink>();
+        private List<Point3D> _measurePoints = new List<Point3D>();
+        private readonly List<ModelVisual3D> _measureCones = new List<ModelVisual3D>();
+        private readonly List<SketchEntry> _sketches = new List<SketchEntry>();
+        private readonly List<SelectedEdgeEntry> _selectedEdges = new List<SelectedEdgeEntry>();
+        private readonly List<PointsVisual3D> _circleHighlightQuadrantMarkers = new List<PointsVisual3D>();
+        private readonly List<PointsVisual3D> _selectedCircleQuadrantMarkers = new List<PointsVisual3D>();
+        private readonly List<PointsVisual3D> _lineHighlightMarkers = new List<PointsVisual3D>();
+        private readonly List<PointsVisual3D> _lineSelectionMarkers = new List<PointsVisual3D>();
+        private readonly List<CircularPatternEntry> _circularPatterns = new List<CircularPatternEntry>();
+        private double _lastSphereCamDistance = -1;
+        private double _cachedSceneRadius = -1;
+        private bool _sceneRadiusDirty = true;
 
-                        StlModelEntry srcStl = _stlModels[stlIdx];
-                        StlModelEntry cloned = ClonarStlComRotacao(srcStl, center, raio, eixoRotacao, angRad, instNum);
-                        if (cloned != null)
-                        {
-                            inst.ClonedStls.Add(cloned);
-                            totalCriados++;
-                        }
-                    }
-                }
+        private const double CircleHighlightThickness = 3.0;
+        private const int GRID_DIVISIONS = 10;
+        private const double SnapFactor = 2.0;
+        private const double SnapIndicatorSize = 10;
 
-                padrao.Instances.Add(inst);
+        // Plano em construcao (espelho do plano ativo)
+        private Point3D _planeOrigin;
+        private Vector3D _planeNormal;
+        private Vector3D _planeU;
+        private Vector3D _planeV;
+        private double _planeHalfU;
+        private double _planeHalfV;
+        private double _planeHalfUPos;
+        private double _planeHalfUNeg;
+        private double _planeHalfVPos;
+        private double _planeHalfVNeg;
+        private bool _planeDefined;
+        private LinesVisual3D _planeGrid;
+        private ModelVisual3D _activePlaneMesh;
+        private ModelVisual3D _hoverPreviewPlaneMesh;
+
+        // Modos
+        private bool _isNewPlaneMode;
+        private bool _isNewSensorMode;
+        private bool _isNewSketchLineMode;
+        private bool _isNewSketchCircleMode;
+        private bool _isNewSketchPointMode;
+        private bool _isNewSketchPointRefMode;
+        private bool _isMeasureMode;
+        private bool _isSmartDimensionMode;
+        private bool _isOffsetLineMode;
+        private bool _isTrimMode;
+        private bool _isPlanoPerpendicularLinhaMode;
+
+        // Arrastos: Alt+Direito, esferas do plano, linha, circunferencia e etiqueta MI
+        private bool _isAltResizing;
+        private bool _isAltDraggingCorner;
+        private bool _isAltDraggingEdge;
+        private SphereVisual3D _altDraggingCornerSphere;
+        private SphereVisual3D _altDraggingEdgeSphere;
+        private string _altDraggingEdgeOrientation;
+        private Point3D _altStartHit;
+        private double _altStartDistance;
+        private double _altStartHalfU;
+        private double _altStartHalfV;
+        private bool _prevIsZoomEnabled;
+        private bool _prevIsPanEnabled;
+        private bool _prevIsRotationEnabled;
+        private bool _isDirectSphereDrag;
+        private bool _isDirectDragCorner;
+        private bool _isDirectDragEdge;
+        private ModelVisual3D _directDragPlaneMesh;
+        private string _directDragEdgeOrientation;
+        private bool _prevIsZoomEnabled_Direct;
+        private bool _prevIsPanEnabled_Direct;
+        private bool _prevIsRotationEnabled_Direct;
+        private bool _isDraggingPlane;
+        private bool _isDraggingLinePoint;
+        private string _lineDragPointType;
+        private SketchGeometryEntry _lineDragGeo;
+        private SketchEntry _lineDragSketch;
+        private Point3D _lineDragOrigP1;
+        private Point3D _lineDragOrigP2;
+        private Point3D _lineDragStartHit;
+        private bool _lineDragEndpointIsFree;
+        private bool _lineDragPrevIsZoomEnabled;
+        private bool _lineDragPrevIsPanEnabled;
+        private bool _lineDragPrevIsRotationEnabled;
+        private bool _isDraggingCirclePoint;
+        private string _circleDragPointType;
+        private SketchGeometryEntry _circleDragGeo;
+        private SketchEntry _circleDragSketch;
+        private Point3D _circleDragOrigCenter;
+        private double _circleDragOrigRadius;
+        private Point3D _circleDragStartHit;
+        private bool _circleDragPrevIsZoomEnabled;
+        private bool _circleDragPrevIsPanEnabled;
+        private bool _circleDragPrevIsRotationEnabled;
+        private bool _isDraggingSmartAnnotation;
+        private BillboardTextVisual3D _draggedAnnotation;
+        private SketchGeometryEntry _draggedAnnotationGeo;
+        private SketchEntry _draggedAnnotationSketch;
+        private LinesVisual3D _draggedAnnotationLeaderLine;
+        private Point3D _annotationDragStartHit;
+        private Point3D _annotationDragOrigPos;
+        private bool _annotationDragPrevIsZoomEnabled;
+        private bool _annotationDragPrevIsPanEnabled;
+        private bool _annotationDragPrevIsRotationEnabled;
+
+        // Destaque (hover) e selecao: arestas STL, linhas e circunferencias
+        private bool _hasHighlightedEdge;
+        private Point3D _highlightedEdgeP1;
+        private Point3D _highlightedEdgeP2;
+        private GeometryModel3D _highlightedEdgeModel;
+        private LinesVisual3D _edgeHighlightVisual;
+        private bool _hasSelectedEdge;
+        private bool _hasHighlightedLine;
+        private SketchGeometryEntry _highlightedLineGeo;
+        private SketchEntry _highlightedLineSketch;
+        private LinesVisual3D _lineHighlightOverlay;
+        private Color _lineOriginalColor;
+        private double _lineOriginalThickness;
+        private bool _hasSelectedLine;
+        private SketchGeometryEntry _selectedLineGeo;
+        private SketchEntry _selectedLineSketch;
+        private LinesVisual3D _lineSelectionOverlay;
+        private bool _hasHighlightedCircle;
+        private SketchGeometryEntry _highlightedCircleGeo;
+        private SketchEntry _highlightedCircleSketch;
+        private LinesVisual3D _circleHighlightOverlay;
+        private PointsVisual3D _circleHighlightCenterMarker;
+        private Color _circleOriginalColor;
+        private double _circleOriginalThickness;
+        private bool _hasSelectedCircle;
+        private SketchGeometryEntry _selectedCircleGeo;
+        private SketchEntry _selectedCircleSketch;
+        private LinesVisual3D _circleSelectionOverlay;
+        private PointsVisual3D _selectedCircleCenterMarker;
+
+        // Offset de linha
+        private SketchGeometryEntry _offsetSourceLine;
+        private SketchEntry _offsetSourceSketch;
+        private Point3D _offsetSourceP1;
+        private Point3D _offsetSourceP2;
+        private double _offsetDistance;
+        private Vector3D _offsetNormalNoPlano;
+        private LinesVisual3D _offsetPreviewVisual;
+
+        // Esboco: linha em construcao e snap
+        private Point3D? _sketchLineFirstPoint;
+        private ModelVisual3D _sketchLineFirstPointMarker;
+        private LinesVisual3D _linePreviewVisual;
+        private PointsVisual3D _snapIndicatorMarker;
+        private Point3D? _lastSnapPoint;
+
+        // Medicao
+        private LinesVisual3D _measureLine;
+        private MeasureResultWindow _measureResultWindow;
+
+        // Arquivo e hospedeiro (SIA)
+        private string _currentProjectPath;
+        private string _projectFileId;
+        private string _stlPath;
+        private int _sensorId;
+        private string _connectionString;
+
+        private QuickAccessWindow _quickAccessWindow;
+        private DateTime? _lastSpacePressTimestamp;
+        private bool _isCameraChangedHandlerRegisteredMI;
+        private static bool _temaFluent8SIMCarregado;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            GarantirTemaFluent8SIM();
+            this.Loaded += MainWindow_Loaded;
+        }
+
+        public MainWindow(int sensorId, string stlPath, string connectionString)
+        {
+            InitializeComponent();
+            GarantirTemaFluent8SIM();
+            _sensorId = sensorId;
+            _stlPath = stlPath;
+            _connectionString = connectionString;
+            this.Loaded += MainWindow_Loaded;
+        }
+
+        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            ConfigurarCameraOrtografica();
+            ConfigurarEventosMouse();
+            ConfigurarAtalhosDesfazer();
+
+            if (string.IsNullOrEmpty(_stlPath) && string.IsNullOrEmpty(_connectionString))
+            {
+                CarregarPlanosIniciais();
+                PopulateDesignTree();
+                AtualizarTituloJanela();
+                return;
             }
 
-            _circularPatterns.Add(padrao);
-            RegistrarAcao("Padrao", $"{padrao.Name}: {quantidade} instancia(s) criada(s), {totalCriados} STL(s) replicado(s)");
+            CarregarSensorInicial();
+            CarregarStlInicial();
+            CarregarPlanosIniciais();
             PopulateDesignTree();
+
+            int totalSensores = CalcularTotalSensoresProjeto();
+            RegistrarAcao("Sistema", "Total de sensores no projeto: " + totalSensores.ToString());
         }
 
-        private System.Windows.Media.Media3D.Vector3D ResolverEixoRotacao(int eixoIndex, System.Windows.Media.Media3D.Vector3D axisNormal)
-        {
-            switch (eixoIndex)
-            {
-                case 1: return new System.Windows.Media.Media3D.Vector3D(1, 0, 0);
-                case 2: return new System.Windows.Media.Media3D.Vector3D(0, 1, 0);
-                case 3: return new System.Windows.Media.Media3D.Vector3D(0, 0, 1);
-                default: return axisNormal;
-            }
-        }
+        // ================================================================
+        // CÂMERA — Ortográfica com clipping automático
+        // ================================================================
 
-        private double[] CalcularAngulosInstancias(int quantidade, double anguloTotal, double anguloInicial, bool espacamentoIgual)
+        private void ConfigurarCameraOrtografica()
         {
-            double[] resultado = new double[quantidade];
-            if (espacamentoIgual)
+            var ortho = viewport.Camera as OrthographicCamera;
+            if (ortho != null)
             {
-                double passo = quantidade > 1 ? anguloTotal / (double)quantidade : 0;
-                for (int i = 0; i < quantidade; i++)
-                {
-                    resultado[i] = anguloInicial + passo * i;
-                }
+                ortho.NearPlaneDistance = -100000;
+                ortho.FarPlaneDistance = 100000;
             }
             else
             {
-                double passo = quantidade > 1 ? anguloTotal / (double)(quantidade - 1) : 0;
-                for (int i = 0; i < quantidade; i++)
+                var novaCamera = new OrthographicCamera
                 {
-                    resultado[i] = anguloInicial + passo * i;
-                }
+                    Position = new Point3D(0, 0, 5000),
+                    LookDirection = new Vector3D(0, 0, -1),
+                    UpDirection = new Vector3D(0, 1, 0),
+                    Width = 4000,
+                    NearPlaneDistance = -100000,
+                    FarPlaneDistance = 100000
+                };
+                viewport.Camera = novaCamera;
             }
-            return resultado;
+
+            if (viewport.Camera != null)
+                viewport.Camera.Changed += Camera_Changed_AjustarClipping;
+
+            viewport.CameraChanged += (s, ev) =>
+            {
+                if (viewport.Camera != null)
+                    viewport.Camera.Changed += Camera_Changed_AjustarClipping;
+            };
         }
 
-        private StlModelEntry ClonarStlComRotacao(StlModelEntry source, System.Windows.Media.Media3D.Point3D center, double raio, System.Windows.Media.Media3D.Vector3D eixo, double angRad, int instanceNum)
+        private void Camera_Changed_AjustarClipping(object sender, EventArgs e)
         {
-            if (source == null || source.ModelGroup == null) return null;
-            if (string.IsNullOrEmpty(source.FilePath) || !System.IO.File.Exists(source.FilePath)) return null;
-
             try
             {
-                HelixToolkit.Wpf.StLReader reader = new HelixToolkit.Wpf.StLReader(null);
-                System.Windows.Media.Media3D.Model3DGroup clonedGroup = reader.Read(source.FilePath);
+                var cam = viewport.Camera;
+                if (cam == null) return;
 
-                if (clonedGroup == null) return null;
-
-                AplicarMaterialCinza(clonedGroup);
-
-                System.Windows.Media.Media3D.Transform3DGroup transformGroup = new System.Windows.Media.Media3D.Transform3DGroup();
-
-                if (source.ModelGroup.Transform != null)
+                double raioCena;
+                if (_sceneRadiusDirty || _cachedSceneRadius <= 0)
                 {
-                    System.Windows.Media.Media3D.Transform3DGroup srcTg = source.ModelGroup.Transform as System.Windows.Media.Media3D.Transform3DGroup;
-                    if (srcTg != null)
-                    {
-                        foreach (System.Windows.Media.Media3D.Transform3D child in srcTg.Children)
-                        {
-                            transformGroup.Children.Add(child.Clone());
-                        }
-                    }
-                    else
-                    {
-                        transformGroup.Children.Add(source.ModelGroup.Transform.Clone());
-                    }
+                    raioCena = CalcularRaioDaCena();
+                    _cachedSceneRadius = raioCena;
+                    _sceneRadiusDirty = false;
+                }
+                else
+                {
+                    raioCena = _cachedSceneRadius;
                 }
 
-                transformGroup.Children.Add(new System.Windows.Media.Media3D.TranslateTransform3D(-center.X, -center.Y, -center.Z));
-                transformGroup.Children.Add(new System.Windows.Media.Media3D.RotateTransform3D(new System.Windows.Media.Media3D.AxisAngleRotation3D(eixo, angRad * 180.0 / System.Math.PI)));
-                transformGroup.Children.Add(new System.Windows.Media.Media3D.TranslateTransform3D(center.X, center.Y, center.Z));
+                double distCamera = (cam.Position - new Point3D(0, 0, 0)).Length;
+                double alcance = Math.Max(raioCena * 3, distCamera * 2);
 
-                clonedGroup.Transform = transformGroup;
-
-                System.Windows.Media.Media3D.ModelVisual3D clonedVisual = new System.Windows.Media.Media3D.ModelVisual3D
+                if (cam is OrthographicCamera)
                 {
-                    Content = clonedGroup
-                };
-
-                StlModelEntry newEntry = new StlModelEntry
+                    cam.NearPlaneDistance = -alcance;
+                    cam.FarPlaneDistance = alcance;
+                }
+                else
                 {
-                    FilePath = source.FilePath,
-                    Name = $"{source.Name} (PC#{instanceNum})",
-                    ModelGroup = clonedGroup,
-                    Visual = clonedVisual,
-                    IsVisible = true
-                };
-
-                _stlModels.Add(newEntry);
-                viewport.Children.Add(clonedVisual);
-
-                return newEntry;
+                    cam.NearPlaneDistance = 0.001;
+                    cam.FarPlaneDistance = alcance;
+                }
             }
             catch
             {
-                return null;
             }
         }
 
-        private void RemoverPadraoCircular(CircularPatternEntry pattern)
+        private void InvalidarCacheRaioDaCena()
         {
-            if (pattern == null) return;
-
-            for (int i = 0; i < pattern.Instances.Count; i++)
-            {
-                CircularPatternInstance inst = pattern.Instances[i];
-                if (inst.IsIgnored) continue;
-
-                for (int j = 0; j < inst.ClonedStls.Count; j++)
-                {
-                    StlModelEntry stl = inst.ClonedStls[j];
-                    if (stl.Visual != null && viewport.Children.Contains(stl.Visual))
-                    {
-                        viewport.Children.Remove(stl.Visual);
-                    }
-                    _stlModels.Remove(stl);
-                }
-
-                inst.ClonedStls.Clear();
-            }
-
-            string nomePadrao = pattern.Name;
-            _circularPatterns.Remove(pattern);
-            RegistrarAcao("Padrao", $"{nomePadrao} removido");
+            _sceneRadiusDirty = true;
         }
 
-        private void RemoverTodosPadroesCirculares()
+        private double CalcularRaioDaCena()
         {
-            System.Collections.Generic.List<CircularPatternEntry> copia = new System.Collections.Generic.List<CircularPatternEntry>(_circularPatterns);
-            for (int i = 0; i < copia.Count; i++)
+            double raio = 0;
+
+            foreach (var stlEntry in _stlModels)
             {
-                RemoverPadraoCircular(copia[i]);
+                if (stlEntry.ModelGroup == null) continue;
+
+                var bounds = stlEntry.ModelGroup.Bounds;
+                if (bounds.IsEmpty) continue;
+
+                double diagonal = Math.Sqrt(bounds.SizeX * bounds.SizeX + bounds.SizeY * bounds.SizeY + bounds.SizeZ * bounds.SizeZ);
+                double cx = bounds.X + bounds.SizeX / 2;
+                double cy = bounds.Y + bounds.SizeY / 2;
+                double cz = bounds.Z + bounds.SizeZ / 2;
+                double alcance = Math.Sqrt(cx * cx + cy * cy + cz * cz) + diagonal / 2;
+                if (alcance > raio) raio = alcance;
             }
-            _circularPatterns.Clear();
+
+            double raioPlanos = 1621.5 * Math.Sqrt(2);
+            if (raioPlanos > raio) raio = raioPlanos;
+
+            if (raio < 1) raio = 5000;
+
+            return raio;
         }
 
-        private void AlternarVisibilidadePadraoCircular(CircularPatternEntry pattern)
+        // ================================================================
+        // EVENTOS — Mouse e teclado do viewport
+        // ================================================================
+
+        private void ConfigurarEventosMouse()
         {
-            if (pattern == null) return;
+            viewport.PreviewMouseDown += AltRight_PreviewMouseDown;
+            viewport.PreviewMouseMove += AltRight_PreviewMouseMove;
+            viewport.PreviewMouseUp += AltRight_PreviewMouseUp;
 
-            if (pattern.IsVisible)
+            viewport.PreviewMouseMove += DirectSphereDrag_PreviewMouseMove;
+            viewport.PreviewMouseUp += DirectSphereDrag_PreviewMouseUp;
+
+            viewport.PreviewMouseMove += EdgeHighlight_PreviewMouseMove;
+
+            this.PreviewKeyDown += MainWindow_PreviewKeyDown;
+
+            viewport.Focusable = true;
+            viewport.PreviewMouseDown += Viewport_CapturarFoco;
+
+            if (viewport.Camera != null)
+                viewport.Camera.Changed += Camera_Changed_AtualizarEsferas;
+
+            viewport.CameraChanged += (s, ev) =>
             {
-                for (int i = 0; i < pattern.Instances.Count; i++)
-                {
-                    CircularPatternInstance inst = pattern.Instances[i];
-                    if (inst.IsIgnored) continue;
-
-                    for (int j = 0; j < inst.ClonedStls.Count; j++)
-                    {
-                        StlModelEntry stl = inst.ClonedStls[j];
-                        if (stl.Visual != null && viewport.Children.Contains(stl.Visual))
-                        {
-                            viewport.Children.Remove(stl.Visual);
-                        }
-                        stl.IsVisible = false;
-                    }
-                }
-                pattern.IsVisible = false;
-                RegistrarAcao("Padrao", $"{pattern.Name} oculto");
-            }
-            else
-            {
-                for (int i = 0; i < pattern.Instances.Count; i++)
-                {
-                    CircularPatternInstance inst = pattern.Instances[i];
-                    if (inst.IsIgnored) continue;
-
-                    for (int j = 0; j < inst.ClonedStls.Count; j++)
-                    {
-                        StlModelEntry stl = inst.ClonedStls[j];
-                        if (stl.Visual != null && !viewport.Children.Contains(stl.Visual))
-                        {
-                            viewport.Children.Add(stl.Visual);
-                        }
-                        stl.IsVisible = true;
-                    }
-                }
-                pattern.IsVisible = true;
-                RegistrarAcao("Padrao", $"{pattern.Name} visivel");
-            }
-        }
-
-        private void MostrarContextMenuPadraoCircular(CircularPatternEntry pattern)
-        {
-            if (pattern == null) return;
-
-            System.Windows.Controls.ContextMenu ctxMenu = new System.Windows.Controls.ContextMenu();
-
-            System.Windows.Controls.MenuItem miRenomear = new System.Windows.Controls.MenuItem { Header = "Renomear..." };
-            miRenomear.Click += delegate (object a, System.Windows.RoutedEventArgs b)
-            {
-                string novoNome = PedirTextoAoUsuario("Renomear Padrao", "Novo nome:", pattern.Name);
-                if (novoNome != null)
-                {
-                    pattern.Name = novoNome;
-                    RegistrarAcao("Padrao", $"Padrao renomeado para: {novoNome}");
-                    PopulateDesignTree();
-                }
+                if (viewport.Camera != null)
+                    viewport.Camera.Changed += Camera_Changed_AtualizarEsferas;
             };
-            ctxMenu.Items.Add(miRenomear);
-
-            ctxMenu.Items.Add(new System.Windows.Controls.Separator());
-
-            System.Windows.Controls.MenuItem miVis = new System.Windows.Controls.MenuItem { Header = pattern.IsVisible ? "Ocultar" : "Mostrar" };
-            miVis.Click += delegate (object a, System.Windows.RoutedEventArgs b)
-            {
-                AlternarVisibilidadePadraoCircular(pattern);
-                PopulateDesignTree();
-            };
-            ctxMenu.Items.Add(miVis);
-
-            ctxMenu.Items.Add(new System.Windows.Controls.Separator());
-
-            System.Windows.Controls.MenuItem miRemover = new System.Windows.Controls.MenuItem { Header = "Remover Padrao" };
-            miRemover.Click += delegate (object a, System.Windows.RoutedEventArgs b)
-            {
-                RemoverPadraoCircular(pattern);
-                PopulateDesignTree();
-            };
-            ctxMenu.Items.Add(miRemover);
-
-            ctxMenu.PlacementTarget = treeDesign;
-            ctxMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.MousePoint;
-            ctxMenu.IsOpen = true;
         }
 
-        private void RebuildSpecificPlaneFromExtents(System.Windows.Media.Media3D.ModelVisual3D planoMesh, double halfU, double halfV)
+        private void Viewport_CapturarFoco(object sender, MouseButtonEventArgs e)
         {
-            if (planoMesh == null) return;
-            if (!_planeComponents.TryGetValue(planoMesh, out PlaneComponents comps)) return;
-
-            comps.HalfUPos = halfU;
-            comps.HalfUNeg = halfU;
-            comps.HalfVPos = halfV;
-            comps.HalfVNeg = halfV;
-
-            RebuildPlaneVisuals(planoMesh, comps);
+            if (!this.IsKeyboardFocusWithin)
+                this.Focus();
         }
     }
 }
