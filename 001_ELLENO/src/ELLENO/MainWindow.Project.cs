@@ -636,8 +636,8 @@ namespace _ELLENO
                 var dlg = new Microsoft.Win32.OpenFileDialog
                 {
                     Title = "Abrir Projeto",
-                    Filter = "Projeto ELLENO (*.8simproj)|*.8simproj|Todos os arquivos (*.*)|*.*",
-                    DefaultExt = ".8simproj"
+                    Filter = ProjectSerializer.ProjectFilter,
+                    DefaultExt = ProjectSerializer.ProjectExtension
                 };
                 if (dlg.ShowDialog() == true)
                 {
@@ -673,8 +673,8 @@ namespace _ELLENO
                 var dlg = new Microsoft.Win32.SaveFileDialog
                 {
                     Title = "Salvar Projeto Como",
-                    Filter = "Projeto ELLENO (*.8simproj)|*.8simproj|Todos os arquivos (*.*)|*.*",
-                    DefaultExt = ".8simproj",
+                    Filter = ProjectSerializer.ProjectFilter,
+                    DefaultExt = ProjectSerializer.ProjectExtension,
                     AddExtension = true
                 };
                 if (dlg.ShowDialog() == true)

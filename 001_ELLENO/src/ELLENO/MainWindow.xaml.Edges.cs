@@ -189,8 +189,8 @@ namespace _ELLENO
                 _hasHighlightedEdge = true;
 
                 _edgeHighlightVisual = new LinesVisual3D();
-                _edgeHighlightVisual.Color = Color.FromRgb((byte)GRID_DIVISIONS, (byte)GRID_DIVISIONS, (byte)GRID_DIVISIONS);
-                _edgeHighlightVisual.Thickness = 3;
+                _edgeHighlightVisual.Color = CircleHighlightColor;
+                _edgeHighlightVisual.Thickness = CircleHighlightThickness;
                 _edgeHighlightVisual.Points.Add(bestP1);
                 _edgeHighlightVisual.Points.Add(bestP2);
                 viewport.Children.Add(_edgeHighlightVisual);
