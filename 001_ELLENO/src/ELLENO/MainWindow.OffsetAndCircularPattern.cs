@@ -582,7 +582,7 @@ namespace _ELLENO
             double[] resultado = new double[quantidade];
             if (espacamentoIgual)
             {
-                double passo = quantidade > 1 ? anguloTotal / (double)quantidade : 0;
+                double passo = quantidade > 1 ? anguloTotal / quantidade : 0;
                 for (int i = 0; i < quantidade; i++)
                 {
                     resultado[i] = anguloInicial + passo * i;
@@ -590,7 +590,7 @@ namespace _ELLENO
             }
             else
             {
-                double passo = quantidade > 1 ? anguloTotal / (double)(quantidade - 1) : 0;
+                double passo = quantidade > 1 ? anguloTotal / (quantidade - 1) : 0;
                 for (int i = 0; i < quantidade; i++)
                 {
                     resultado[i] = anguloInicial + passo * i;

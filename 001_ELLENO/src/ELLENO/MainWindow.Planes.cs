@@ -16,8 +16,6 @@ using MySql.Data.MySqlClient;
 using HelixToolkit.Wpf;
 using Microsoft.Win32;
 
-// Alias explícito (HelixPoint3D pode ser deprecado/obsoleto em algumas versões do Helix)
-using HelixPoint3D = System.Windows.Media.Media3D.Point3D;
 
 
 

@@ -428,8 +428,7 @@ namespace _ELLENO
             double ix = x1 + t * dx;
             double iy = y1 + t * dy;
 
-            Point3D result = PlaneToWorld(ix, iy, comps.Origin, comps.U, comps.V);
-            return result;
+            return PlaneToWorld(ix, iy, comps.Origin, comps.U, comps.V);
         }
 
         private List<Point3D> IntersecaoLinhaCircunferencia(Point3D l1, Point3D l2, Point3D centro, double raio, PlaneComponents comps)

@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
-using HelixColor = System.Windows.Media.Color;
-using HelixMaterialGroup = System.Windows.Media.Media3D.MaterialGroup;
 using LinesHelix = HelixToolkit.Wpf.LinesVisual3D;
 using SphereHelix = HelixToolkit.Wpf.SphereVisual3D;
 
