@@ -77,10 +77,9 @@ namespace Fenvilix.GanttChart
 
             private static Type _TipoComArgumentosReescritos(string assemblyName, string typeName)
             {
-                string versao = typeof(ProjectManager).Assembly.FullName;
                 string nomeReescrito = ArgumentoGenericoDoSia.Replace(
                     typeName,
-                    "${tipo}, " + versao);
+                    "${tipo}, " + typeof(ProjectManager).Assembly.FullName);
                 if (nomeReescrito == typeName) return null;
                 return Type.GetType(nomeReescrito + ", " + assemblyName, false);
             }
