@@ -1,4 +1,3 @@
-using _ELLENO;
 using HelixToolkit.Wpf;
 using System;
 using System.Collections.Generic;
