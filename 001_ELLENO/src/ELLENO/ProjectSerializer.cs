@@ -55,10 +55,11 @@ namespace _ELLENO
             var sb = new StringBuilder();
             int indent = 0;
             bool inString = false;
+            bool escaped = false;
 
             foreach (char c in json)
             {
-                if (c == '"' && (sb.Length == 0 || sb[sb.Length - 1] != '\\'))
+                if (c == '"' && !escaped)
                 {
                     inString = !inString;
                     sb.Append(c);
@@ -100,6 +101,7 @@ namespace _ELLENO
                 else
                 {
                     sb.Append(c);
+                    escaped = c == '\\' && !escaped;
                 }
             }
 
