@@ -239,16 +239,16 @@ namespace _ELLENO
                 _projectFileId = GenerateUniqueId();
 
             // ── Carregar STL(s) ──
-            CarregarStlsDoProjeto(project);
+            var stlIdxMap = CarregarStlsDoProjeto(project);
 
             // ── Reconstruir planos ──
             var planeIdxMap = CarregarPlanosDoProjeto(project);
 
             // ── Reconstruir sensores ──
-            CarregarSensoresDoProjeto(project, planeIdxMap);
+            CarregarSensoresDoProjeto(project, planeIdxMap, stlIdxMap);
 
             // ── Reconstruir vínculos ──
-            CarregarVinculosDoProjeto(project, planeIdxMap);
+            CarregarVinculosDoProjeto(project, planeIdxMap, stlIdxMap);
 
             // ── Esboços ──
             CarregarEsbocosDoProjeto(project, planeIdxMap);
@@ -263,8 +263,9 @@ namespace _ELLENO
         }
 
         // ── Sub-método: Carregar STLs do projeto ──
-        private void CarregarStlsDoProjeto(ProjectSerializer.ProjectData project)
+        private Dictionary<int, int> CarregarStlsDoProjeto(ProjectSerializer.ProjectData project)
         {
+            var stlIdxMap = new Dictionary<int, int>();
             if (project.StlModels != null && project.StlModels.Count > 0)
             {
                 foreach (var stlData in project.StlModels)
@@ -290,11 +291,12 @@ namespace _ELLENO
                             IsVisible = stlData.IsVisible,
                             ModelId = !string.IsNullOrEmpty(stlData.ModelId) ? stlData.ModelId : GenerateUniqueId()
                         };
+                        stlIdxMap[project.StlModels.IndexOf(stlData)] = _stlModels.Count;
                         _stlModels.Add(entry);
                         if (stlData.IsVisible)
                             viewport.Children.Add(modelVisual);
                     }
-                    catch { /* ignorar STL com erro */ }
+                    catch (Exception ex) { MessageBox.Show("Erro ao carregar STL " + Path.GetFileName(stlData.FilePath) + ": " + ex.Message); }
                 }
                 // Manter compatibilidade: STL principal = o primeiro
                 if (_stlModels.Count > 0)
@@ -307,7 +309,9 @@ namespace _ELLENO
             else if (!string.IsNullOrEmpty(project.StlPath) && File.Exists(project.StlPath))
             {
                 CarregarStlLegado(project);
+                if (_stlModels.Count > 0) stlIdxMap[0] = 0;
             }
+            return stlIdxMap;
         }
 
         // ── Sub-método: Carregar STL legado ──
@@ -340,7 +344,7 @@ namespace _ELLENO
                 viewport.Children.Add(modelVisual);
                 viewport.ZoomExtents();
             }
-            catch { /* ignorar STL com erro */ }
+            catch (Exception ex) { MessageBox.Show("Erro ao carregar STL " + Path.GetFileName(project.StlPath) + ": " + ex.Message); }
         }
 
         // ── Sub-método: Carregar Planos do projeto ──
@@ -397,7 +401,7 @@ namespace _ELLENO
         }
 
         // ── Sub-método: Carregar Sensores do projeto ──
-        private void CarregarSensoresDoProjeto(ProjectSerializer.ProjectData project, Dictionary<int, ModelVisual3D> planeIdxMap)
+        private void CarregarSensoresDoProjeto(ProjectSerializer.ProjectData project, Dictionary<int, ModelVisual3D> planeIdxMap, Dictionary<int, int> stlIdxMap)
         {
             foreach (var sd in project.Sensors)
             {
@@ -413,8 +417,8 @@ namespace _ELLENO
                 if (!string.IsNullOrEmpty(sd.Name))
                     _sensorNames[sphere] = sd.Name;
                 // Restaurar vínculo com STL
-                if (sd.LinkedStlIndex >= 0 && sd.LinkedStlIndex < _stlModels.Count)
-                    _sensorLinkedStl[sphere] = sd.LinkedStlIndex;
+                if (stlIdxMap.TryGetValue(sd.LinkedStlIndex, out int stlIdx))
+                    _sensorLinkedStl[sphere] = stlIdx;
                 // Restaurar vínculo com plano
                 if (sd.LinkedPlaneIndex >= 0 && planeIdxMap.ContainsKey(sd.LinkedPlaneIndex))
                     _sensorLinkedPlane[sphere] = planeIdxMap[sd.LinkedPlaneIndex];
@@ -422,7 +426,7 @@ namespace _ELLENO
         }
 
         // ── Sub-método: Carregar Vínculos Plano-STL ──
-        private void CarregarVinculosDoProjeto(ProjectSerializer.ProjectData project, Dictionary<int, ModelVisual3D> planeIdxMap)
+        private void CarregarVinculosDoProjeto(ProjectSerializer.ProjectData project, Dictionary<int, ModelVisual3D> planeIdxMap, Dictionary<int, int> stlIdxMap)
         {
             foreach (var ld in project.PlaneLinks)
             {
@@ -437,7 +441,7 @@ namespace _ELLENO
                     };
                     // Restaurar índices dos STLs vinculados
                     if (ld.LinkedStlIndices != null)
-                        link.LinkedStlIndices = new List<int>(ld.LinkedStlIndices);
+                        link.LinkedStlIndices = ld.LinkedStlIndices.Where(stlIdxMap.ContainsKey).Select(i => stlIdxMap[i]).ToList();
                     _linkedPlanes.Add(link);
                 }
             }
