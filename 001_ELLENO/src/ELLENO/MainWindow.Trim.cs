@@ -357,7 +357,7 @@ namespace _ELLENO
                     for (int j = 0; j < interList.Count; j++)
                     {
                         double t = ParametroNaLinha(interList[j], lp1, lp2);
-                        if (t > 1e-6 && t < 1.0 - 1e-6)
+                        if (t > 1e-6 && t < 1.0 - 1e-6 && PontoNoArco(interList[j], outra, comps))
                         {
                             pontos.Add(interList[j]);
                         }
@@ -394,7 +394,7 @@ namespace _ELLENO
                 {
                     List<Point3D> interList = IntersecaoCircunferenciaCircunferencia(
                         geoAlvo.Center, geoAlvo.Radius, outra.Center, outra.Radius, comps);
-                    pontos.AddRange(interList);
+                    pontos.AddRange(interList.Where(p => PontoNoArco(p, outra, comps)));
                 }
             }
 
@@ -565,6 +565,14 @@ namespace _ELLENO
             {
                 return angulo >= aIni || angulo <= aFim;
             }
+        }
+
+        private bool PontoNoArco(Point3D ponto, SketchGeometryEntry arco, PlaneComponents comps)
+        {
+            if (arco.EndAngle - arco.StartAngle > 2.0 * Math.PI - 1e-6)
+                return true;
+            double angulo = CalcularAnguloNoPlano(ponto, arco.Center, comps.U, comps.V);
+            return AnguloNaoIntervalo(angulo, arco.StartAngle - 1e-9, arco.EndAngle + 1e-9);
         }
 
         private void CriarLinhaNoEsbocoInterno(SketchEntry sketch, Point3D p1, Point3D p2, PlaneComponents comps)
