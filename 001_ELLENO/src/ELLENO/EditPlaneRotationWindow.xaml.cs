@@ -38,6 +38,8 @@ namespace _ELLENO
 
         private double NormalizeAngle(double angle)
         {
+            if (double.IsInfinity(angle)) return 0;
+            angle %= 360;
             while (angle < 0) angle += 360;
             while (angle >= 360) angle -= 360;
             return angle;

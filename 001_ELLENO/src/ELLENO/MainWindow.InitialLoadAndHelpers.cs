@@ -410,7 +410,7 @@ namespace _ELLENO
             _quickAccessWindow = null;
             if (pendingAction != null)
             {
-                try { pendingAction(); } catch { }
+                try { pendingAction(); } catch (Exception ex) { MessageBox.Show(ex.Message); }
             }
         }
         private void FecharQuickAccessWindow()

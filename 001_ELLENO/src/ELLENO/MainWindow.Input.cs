@@ -132,7 +132,7 @@ namespace _ELLENO
                     viewport.Children.Add(entryRef.Visual);
                 entryRef.IsVisible = true;
 
-                if (_stlModels.Count == 1)
+                if (_stlModels[0] == entryRef)
                 {
                     _modelGroup = entryRef.ModelGroup;
                     _stlPath = entryRef.FilePath;

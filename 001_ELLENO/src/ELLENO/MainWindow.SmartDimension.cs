@@ -321,8 +321,6 @@ namespace _ELLENO
             _smartDimAnnotationToGeo[etiqueta] = geo;
             _smartDimAnnotationToSketch[etiqueta] = sketch;
             _smartDimAnnotationToLeader[etiqueta] = leaderLine;
-            _smartDimensionAnnotations.Add(etiqueta);
-            _smartDimensionLeaderLines.Add(leaderLine);
         }
 
         /// <summary>
@@ -348,8 +346,6 @@ namespace _ELLENO
             _smartDimAnnotationToGeo[etiqueta] = geo;
             _smartDimAnnotationToSketch[etiqueta] = sketch;
             _smartDimAnnotationToLeader[etiqueta] = leaderLine;
-            _smartDimensionAnnotations.Add(etiqueta);
-            _smartDimensionLeaderLines.Add(leaderLine);
         }
 
         /// <summary>

@@ -577,7 +577,7 @@ namespace _ELLENO
                 }
                 current = System.Windows.Media.VisualTreeHelper.GetParent(current);
             }
-            for (int i = transforms.Count - 1; i >= 0; i--)
+            for (int i = 0; i < transforms.Count; i++)
             {
                 group.Children.Add(transforms[i]);
             }

@@ -17,7 +17,7 @@ namespace _ELLENO
 
         private void ConfigurarInterface(string tipoGeometria, string nomeGeometria, double valorAtual, string labelValor)
         {
-            txtTipoGeometria.Text = labelValor;
+            txtTipoGeometria.Text = tipoGeometria;
             txtNomeGeometria.Text = nomeGeometria;
             txtValor.Text = valorAtual.ToString("0.######", CultureInfo.InvariantCulture);
             txtUnidade.Text = "Unidades";
